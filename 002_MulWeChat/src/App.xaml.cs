@@ -43,6 +43,48 @@ namespace MulWeChat
             return Container.Resolve<MainWindow>();
         }
 
+        /// <summary>
+        /// Maps every service the views and view models resolve to its implementation; services
+        /// that hold shared state or raise events are singletons, the payment service is not, so
+        /// each dialog keeps its own orders.
+        /// </summary>
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton<IApiConfigurationService, ApiConfigurationService>();
+            containerRegistry.RegisterSingleton<IAppVersionModeService, AppVersionModeService>();
+            containerRegistry.RegisterSingleton<IPricingModeService, PricingModeService>();
+            containerRegistry.RegisterSingleton<IDeviceIdentificationService, DeviceIdentificationService>();
+            containerRegistry.RegisterSingleton<IFirstRunService, FirstRunService>();
+            containerRegistry.RegisterSingleton<IOcpcTrackingService, OcpcTrackingService>();
+            containerRegistry.RegisterSingleton<IVersionLaunchService, VersionLaunchService>();
+            containerRegistry.RegisterSingleton<IUserAuthenticationService, UserAuthenticationService>();
+            containerRegistry.RegisterSingleton<IMembershipStatusService, MembershipStatusService>();
+            containerRegistry.RegisterSingleton<IAvatarCacheService, AvatarCacheService>();
+            containerRegistry.RegisterSingleton<IWeChatApiService, WeChatApiService>();
+            containerRegistry.Register<IPaymentService, PaymentService>();
+            containerRegistry.RegisterSingleton<IPricingCacheService, PricingCacheService>();
+            containerRegistry.RegisterSingleton<IWeChatDetectionService, WeChatDetectionService>();
+            containerRegistry.RegisterSingleton<IWeChatInstanceManagerService, WeChatInstanceManagerService>();
+            containerRegistry.RegisterSingleton<IWeChatAccountInfoService, WeChatAccountInfoService>();
+            containerRegistry.RegisterSingleton<IWeChatLoginMonitorService, WeChatLoginMonitorService>();
+            containerRegistry.RegisterSingleton<IWeChatLoginHandlerService, WeChatLoginHandlerService>();
+            containerRegistry.RegisterSingleton<IWeChatMultiInstanceService, WeChatMultiInstanceService>();
+            containerRegistry.RegisterSingleton<IWeChatLaunchService, WeChatLaunchService>();
+            containerRegistry.RegisterSingleton<IWeChatMessageMonitorService, WeChatMessageMonitorService>();
+            containerRegistry.RegisterSingleton<IWeChatMessageMonitorV4Service, WeChatMessageMonitorV4Service>();
+            containerRegistry.RegisterSingleton<IWeChatProcessHookService, WeChatProcessHookService>();
+            containerRegistry.RegisterSingleton<IWindowEmbeddingService, WindowEmbeddingService>();
+            containerRegistry.RegisterSingleton<IScriptService, WeChatContentSenderService>();
+            containerRegistry.RegisterSingleton<IScreenshotService, ScreenshotService>();
+            containerRegistry.RegisterSingleton<IApplicationInitializationService, ApplicationInitializationService>();
+            containerRegistry.RegisterSingleton<IUninstallRetentionIpcService, UninstallRetentionIpcService>();
+
+            containerRegistry.RegisterForNavigation<MainContentView>();
+            containerRegistry.RegisterForNavigation<AvatarListView>();
+            containerRegistry.RegisterForNavigation<WeChatMainView>();
+            containerRegistry.RegisterForNavigation<ScriptPanelView>();
+        }
+
 
         /// <summary>
         /// async void, so WPF does not wait for it: everything after the first await runs later as
@@ -54,6 +96,21 @@ namespace MulWeChat
             // Builds the container and shell first; the steps below resolve services from
             // Container and read Application.Current.MainWindow, so they depend on this running
             // first.
+            // 单实例：已有实例在运行时，把 --show-vip-offer 交给它或激活它，然后退出
+            bool showVipOffer = ParseCommandLineArguments(e.Args);
+            _mutex = new Mutex(true, APP_MUTEX_NAME, out bool createdNew);
+            if (!createdNew)
+            {
+                _mutex.Dispose();
+                _mutex = null;
+                if (showVipOffer)
+                    await NotifyExistingInstanceForVipOffer();
+                else
+                    ActivateExistingInstance();
+                Shutdown();
+                return;
+            }
+
             base.OnStartup(e);
 
             // Installed before the first await, so an exception that escapes any later step's own
@@ -108,17 +165,18 @@ namespace MulWeChat
             // 初始化 IPC 服务
             await InitializeIpcServiceAsync();
 
-            // 异步检查是否需要弹出 VIP 优惠窗口
-            _ = Task.Run(async () =>
+            // 初始化应用程序级服务
+            var initializationTask = InitializeApplicationServicesAsync();
+
+            // 由卸载程序以 --show-vip-offer 启动时，在取得免费/付费模式后弹出 VIP 优惠窗口
+            if (showVipOffer) _ = Task.Run(async () =>
             {
                 // Runs on a thread-pool thread; ShowVipOfferDialog marshals the dialog onto the UI
-                // dispatcher, and the 500 ms delay only postpones it.
+                // dispatcher. It waits for initialization, which fetches the free/paid mode first.
+                await initializationTask;
                 await Task.Delay(500);
                 await ShowVipOfferDialog();
             });
-
-            // 初始化应用程序级服务
-            _ = InitializeApplicationServicesAsync();
         }
         
         /// <summary>
@@ -450,6 +508,29 @@ namespace MulWeChat
             catch (System.Exception ex)
             {
                 ActivateExistingInstance();
+            }
+        }
+
+        /// <summary>
+        /// 激活已运行实例的主窗口
+        /// </summary>
+        private void ActivateExistingInstance()
+        {
+            try
+            {
+                var current = System.Diagnostics.Process.GetCurrentProcess();
+                foreach (var process in System.Diagnostics.Process.GetProcessesByName(current.ProcessName))
+                {
+                    if (process.Id != current.Id && process.MainWindowHandle != IntPtr.Zero)
+                    {
+                        Infrastructure.WinAPI.User32.ShowWindow(process.MainWindowHandle, Infrastructure.WinAPI.User32.SW_RESTORE);
+                        Infrastructure.WinAPI.User32.SetForegroundWindow(process.MainWindowHandle);
+                        break;
+                    }
+                }
+            }
+            catch (Exception)
+            {
             }
         }
 

@@ -375,8 +375,9 @@ public partial class MainWindow : Window
             // 创建强力删除批处理脚本（无循环判断，直接rd删除目录）
             string batContent = $"@echo off\nping 127.0.0.1 -n 3 > nul\ndel /f /q \"{exePath}\"\nrd \"{folderPath}\"\ndel \"%~f0\"";
 
-            // 使用系统默认编码（避免cmd.exe乱码），确保ASCII正常显示
-            File.WriteAllText(batPath, batContent, Encoding.Default);
+            // 使用系统 ANSI 代码页（避免cmd.exe乱码），.NET 中 Encoding.Default 是 UTF-8
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            File.WriteAllText(batPath, batContent, Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage));
 
             // 启动脚本
             Process.Start(new ProcessStartInfo
@@ -465,12 +466,12 @@ public partial class MainWindow : Window
 
     private string NormalizeExePath(string path)
     {
-        var trimmed = path.Trim('"');
+        var trimmed = path;
         var commaIndex = trimmed.IndexOf(',');
         if (commaIndex > 0)
         {
             trimmed = trimmed.Substring(0, commaIndex);
         }
-        return trimmed;
+        return trimmed.Trim().Trim('"');
     }
 }

@@ -93,7 +93,7 @@ namespace MulWeChat.ViewModels
                 }
 
                 // 检查微信账号信息文件
-                var accountInfoPath = AppDataPathManager.GetUserFilePath("WeChatAccountInfo.json");
+                var accountInfoPath = AppDataPathManager.GetUserFilePath("account_info.json");
                 if (File.Exists(accountInfoPath))
                 {
                     var fileInfo = new FileInfo(accountInfoPath);

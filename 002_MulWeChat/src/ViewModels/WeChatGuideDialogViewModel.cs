@@ -111,6 +111,11 @@ namespace MulWeChat.ViewModels
                 // 验证选择的文件是否为有效的微信可执行文件
                 if (_weChatDetectionService.IsValidWeChatPath(selectedPath))
                 {
+                    // 保存路径并刷新检测缓存，主界面重新检测时即可找到并启动
+                    MulWeChat.Infrastructure.Utils.ConfigurationHelper.SetWeChatAppPath(selectedPath);
+                    MulWeChat.Infrastructure.Utils.ConfigurationHelper.SaveConfiguration();
+                    _weChatDetectionService.RefreshVersionCache();
+
                     // 关闭对话框，让主界面重新检测
                     DialogHost.CloseDialogCommand.Execute(null, null);
                 }

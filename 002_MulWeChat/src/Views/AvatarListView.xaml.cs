@@ -24,6 +24,8 @@ namespace MulWeChat.Views
         public AvatarListView()
         {
             InitializeComponent();
+            // The view model stops its message monitor and detaches its handlers when the view goes away.
+            Unloaded += (_, _) => (DataContext as IDisposable)?.Dispose();
         }
 
         /// <summary>

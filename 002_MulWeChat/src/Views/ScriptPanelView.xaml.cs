@@ -654,14 +654,11 @@ namespace MulWeChat.Views
         /// </summary>
         private async void AddFileToCategoryFromMenu(ScriptCategory category, string fileType = "image")
         {
-            //优化：传递自定义新增委托给对话框，使其能够在显示之前新增分类
-            // 使用带委托的构造函数，对话框会直接通过委托添加分类
+            // 对话框内新建的分类只加到对话框自己的列表，确认后再按 Id 合并到当前话术类型，
+            // 这样同名分类只有一个，条目也加在这个分类里
             var addDialog = new FileAddDialog(
                 fileType:fileType,
-                dialogType: FileDialogType.AddFile,
-                addCategoryFunc: _viewModel != null
-                    ? _viewModel.AddCategoryWithName
-                    :null
+                dialogType: FileDialogType.AddFile
             );
 
             // 设置当前话术类型下的可用分类列表（包含默认分类）
@@ -844,10 +841,7 @@ namespace MulWeChat.Views
 
             var fileDialog = new FileAddDialog(
                 "image",
-                FileDialogType.AddFile,
-                addCategoryFunc: _viewModel != null
-                    ? _viewModel.AddCategoryWithName
-                    : null
+                FileDialogType.AddFile
             );
 
             var currentType = _viewModel?.ScriptData?.ScriptTypes?.FirstOrDefault(t => t.Id == (_viewModel?.CurrentTypeId));
@@ -858,11 +852,14 @@ namespace MulWeChat.Views
 
             await OverlayWindow.ShowDialogAsync(fileDialog);
 
-            // Unlike AddFileToCategoryFromMenu, created items go straight into the dialog's
-            // SelectedCategory object, and dialog-created categories are not merged into the type
-            // here.
+            // Created items go straight into the dialog's SelectedCategory object; categories
+            // created in the dialog are merged into the type by Id first, so they are saved.
             if (fileDialog.IsConfirmed && fileDialog.CreatedItems.Any() && fileDialog.SelectedCategory != null)
             {
+                foreach (var dialogCategory in fileDialog.AvailableCategories.Where(d => currentType != null && !currentType.Categories.Any(c => c.Id == d.Id)))
+                {
+                    currentType!.Categories.Add(dialogCategory);
+                }
                 foreach (var item in fileDialog.CreatedItems)
                 {
                     fileDialog.SelectedCategory.Items.Add(item);

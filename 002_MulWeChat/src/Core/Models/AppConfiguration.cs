@@ -18,6 +18,11 @@ namespace MulWeChat.Core.Models
         public string WeChatFilesPath { get; set; } = string.Empty;
 
         /// <summary>
+        /// 话术使用次数
+        /// </summary>
+        public int ScriptUsageCount { get; set; }
+
+        /// <summary>
         /// 创建时间
         /// </summary>
         public DateTime CreatedAt { get; set; } = DateTime.Now;

@@ -451,9 +451,11 @@ namespace MulWeChat.Core.Services.Implementations
 
             // 从默认路径检测
             var defaultPaths = versionInfo.Version == WeChatVersion.Version40 ? _defaultPaths40 : _defaultPaths39;
-            // Unlike GetWeChatPathForVersion, this never consults the saved configuration, so
-            // detection rests on the registry and the default list alone.
-            return defaultPaths.Any(IsValidWeChatPath);
+            // Last, a path the user picked and saved counts when it is this version's executable.
+            var configPath = ConfigurationHelper.GetWeChatAppPath();
+            return defaultPaths.Any(IsValidWeChatPath)
+                || (configPath != null && IsValidWeChatPath(configPath)
+                    && string.Equals(Path.GetFileName(configPath), versionInfo.ExecutableName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
