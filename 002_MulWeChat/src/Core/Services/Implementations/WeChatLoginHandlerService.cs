@@ -1,5 +1,6 @@
 /*
- * Finishes a chat-client sign-in once per process, however many listeners ask: finds the account's
+ * Finishes a chat-client sign-in once per process and sign-in, however many listeners ask (a
+ * logout of the process allows the next sign-in to be handled): finds the account's
  * WxId, records it on the instance and as signed in, keeps its account configuration for a later
  * restore, refreshes the account's nickname and avatar, marks the instance for the VIP prompt when
  * it is a further main window of a non-member in paid mode, and reports the result.
@@ -31,8 +32,10 @@ namespace MulWeChat.Core.Services.Implementations
             IWeChatAccountInfoService accountInfoService,
             IWeChatDetectionService detectionService,
             IMembershipStatusService membershipStatusService,
-            IAppVersionModeService appVersionModeService)
+            IAppVersionModeService appVersionModeService,
+            IWeChatLoginMonitorService loginMonitorService)
         {
+            loginMonitorService.WeChatLogout += (_, e) => _handled.TryRemove(e.ProcessId, out Task? _);
             _instanceManagerService = instanceManagerService;
             _accountInfoService = accountInfoService;
             _detectionService = detectionService;
@@ -82,11 +85,6 @@ namespace MulWeChat.Core.Services.Implementations
             catch (Exception ex)
             {
                 result.ErrorMessage = ex.Message;
-            }
-            if (!result.Success)
-            {
-                // 失败的进程允许再次处理
-                _handled.TryRemove(processId, out _);
             }
             LoginProcessed?.Invoke(this, new WeChatLoginProcessedEventArgs { ProcessId = processId, Result = result });
         }
