@@ -405,10 +405,10 @@ namespace MulWeChat.ViewModels
                     break;
                     
                 case WeChatInstanceChangeType.Removed:
-                    // Example: select A, then B, and _lastSelectedInstance is A; removing A then
-                    // matches by ProcessId and picks a replacement from the remaining items.
-                    if (_lastSelectedInstance != null && e.Instance != null && 
-                        _lastSelectedInstance.ProcessId == e.Instance.ProcessId)
+                    // Removing the selected instance matches it by ProcessId and picks a
+                    // replacement from the remaining items.
+                    if (_selectedInstance != null && e.Instance != null && 
+                        _selectedInstance.ProcessId == e.Instance.ProcessId)
                     {
                         SelectAlternativeInstance();
                         // This runs after SelectAlternativeInstance, whose assignment set the
