@@ -1,8 +1,8 @@
 /*
- * The background monitors started beside the avatar list and at start-up. The message monitors
- * only log that a client window of their version has appeared or gone away, since no part of the
- * program reads messages from them; the process monitor watches for clients started outside the
- * program and hands them to the instance list and the sign-in monitor.
+ * The background monitors started beside the avatar list and at start-up. Each polls the client
+ * processes of its version and logs when one starts or ends; no part of the program reads
+ * messages or events from them, and the launch service already hands the clients it starts to
+ * the instance list and the sign-in monitor.
  */
 using System;
 using System.Diagnostics;
@@ -59,10 +59,10 @@ namespace MulWeChat.Core.Services.Implementations
             }
         }
 
-        protected virtual void OnProcessStarted(int processId) =>
+        private void OnProcessStarted(int processId) =>
             MessageMonitorLogger.LogDiagInfo($"监控到 {_processName} 进程启动，PID: {processId}");
 
-        protected virtual void OnProcessExited(int processId) =>
+        private void OnProcessExited(int processId) =>
             MessageMonitorLogger.LogDiagInfo($"监控到 {_processName} 进程退出，PID: {processId}");
     }
 
@@ -83,29 +83,13 @@ namespace MulWeChat.Core.Services.Implementations
     }
 
     /// <summary>
-    /// 微信进程监控服务：程序外启动的微信也加入实例列表并监控登录
+    /// 微信进程监控服务：记录当前版本微信进程的启动与退出
     /// </summary>
     public class WeChatProcessHookService : WeChatProcessPollingMonitor, IWeChatProcessHookService
     {
-        private readonly IWeChatInstanceManagerService _instanceManagerService;
-        private readonly IWeChatLoginMonitorService _loginMonitorService;
-
-        public WeChatProcessHookService(IWeChatDetectionService detectionService,
-            IWeChatInstanceManagerService instanceManagerService, IWeChatLoginMonitorService loginMonitorService)
+        public WeChatProcessHookService(IWeChatDetectionService detectionService)
             : base(detectionService.DetectWeChatVersion() == WeChatVersion.Version40 ? "Weixin" : "WeChat")
         {
-            _instanceManagerService = instanceManagerService;
-            _loginMonitorService = loginMonitorService;
-        }
-
-        protected override void OnProcessStarted(int processId)
-        {
-            base.OnProcessStarted(processId);
-            if (_instanceManagerService.FindWeChatInstance(processId) == null)
-            {
-                _instanceManagerService.AddWeChatInstance(processId, null, true, WeChatLaunchSource.Internal);
-            }
-            _loginMonitorService.StartMonitoring(processId);
         }
     }
 }
