@@ -78,43 +78,37 @@ namespace MulWeChat.Infrastructure.Utils
         /// <summary>
         /// 把剪贴板内容粘贴到当前前台窗口（供没有可识别输入框的 4.0 界面使用）
         /// </summary>
-        internal static async Task<bool> PasteIntoForegroundAsync(Action fillClipboard, bool send)
-        {
-            try
-            {
-                System.Windows.Application.Current.Dispatcher.Invoke(fillClipboard);
-                await Task.Run(() =>
-                {
-                    Keyboard.TypeSimultaneously(VirtualKeyShort.CONTROL, VirtualKeyShort.KEY_V);
-                    if (send) Keyboard.Type(VirtualKeyShort.RETURN);
-                });
-                return true;
-            }
-            catch (Exception ex)
-            {
-                MessageMonitorLogger.LogDiagError($"粘贴到前台窗口失败: {ex.Message}");
-                return false;
-            }
-        }
+        internal static Task<bool> PasteIntoForegroundAsync(Action fillClipboard, bool send) =>
+            PasteAsync(fillClipboard, () => true, send);
 
-        private static async Task<bool> PasteIntoInputAsync(IntPtr hWnd, Action fillClipboard)
+        private static Task<bool> PasteIntoInputAsync(IntPtr hWnd, Action fillClipboard) =>
+            PasteAsync(fillClipboard, () =>
+            {
+                using var automation = new UIA3Automation();
+                var input = FindInputBox(automation, hWnd);
+                input?.Focus();
+                return input != null;
+            }, false);
+
+        /// <summary>
+        /// 在 UI 线程填充剪贴板，定位目标后按 Ctrl+V（需要时再按 Enter）
+        /// </summary>
+        private static async Task<bool> PasteAsync(Action fillClipboard, Func<bool> focusTarget, bool send)
         {
             try
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(fillClipboard);
                 return await Task.Run(() =>
                 {
-                    using var automation = new UIA3Automation();
-                    var input = FindInputBox(automation, hWnd);
-                    if (input == null) return false;
-                    input.Focus();
+                    if (!focusTarget()) return false;
                     Keyboard.TypeSimultaneously(VirtualKeyShort.CONTROL, VirtualKeyShort.KEY_V);
+                    if (send) Keyboard.Type(VirtualKeyShort.RETURN);
                     return true;
                 });
             }
             catch (Exception ex)
             {
-                MessageMonitorLogger.LogDiagError($"填入输入框失败: {ex.Message}");
+                MessageMonitorLogger.LogDiagError($"粘贴失败: {ex.Message}");
                 return false;
             }
         }
