@@ -5,6 +5,7 @@
  * buttons, edge strips over the frame), plus holding a login window in place while it is embedded.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -15,6 +16,11 @@ namespace MulWeChat.Core.Services.Implementations
 {
     public partial class WindowEmbeddingService
     {
+        /// <summary>
+        /// 每种窗口类型的边缘遮罩所属的微信窗口
+        /// </summary>
+        private readonly Dictionary<WeChatWindowType, IntPtr> edgeOverlayParents = new Dictionary<WeChatWindowType, IntPtr>();
+
         /// <summary>
         /// 移除嵌入的进程窗口（可重复调用，未知进程忽略）
         /// </summary>
@@ -69,13 +75,19 @@ namespace MulWeChat.Core.Services.Implementations
             {
                 return;
             }
-            var instance = weChatInstanceManagerService.FindWeChatInstance(currentVisibleProcessId);
             IntPtr windowHandle = GetEmbeddedWindowHandle(currentVisibleProcessId, process);
-            if (windowHandle == IntPtr.Zero)
+            if (windowHandle != IntPtr.Zero)
             {
-                return;
+                PositionEmbeddedWindow(windowHandle, currentVisibleProcessId);
             }
-            var windowType = instance?.WindowType ?? WeChatWindowType.Login;
+        }
+
+        /// <summary>
+        /// 按窗口类型放到宿主面板中的目标位置，覆盖层随之调整
+        /// </summary>
+        private void PositionEmbeddedWindow(IntPtr windowHandle, int processId)
+        {
+            var windowType = weChatInstanceManagerService.FindWeChatInstance(processId)?.WindowType ?? WeChatWindowType.Login;
             CalculateTargetPosition(windowHandle, windowType);
             User32.MoveWindow(windowHandle, targetX, targetY, targetWidth, targetHeight, true);
             UpdateOverlayPosition(windowHandle);
@@ -87,17 +99,12 @@ namespace MulWeChat.Core.Services.Implementations
             if (!embeddedProcesses.TryGetValue(processId, out var process)) return;
             IntPtr windowHandle = GetEmbeddedWindowHandle(processId, process);
             if (windowHandle == IntPtr.Zero) return;
-            var windowType = weChatInstanceManagerService.FindWeChatInstance(processId)?.WindowType ?? WeChatWindowType.Login;
-
             User32.ShowWindow(windowHandle, User32.SW_SHOW);
-            CalculateTargetPosition(windowHandle, windowType);
-            User32.MoveWindow(windowHandle, targetX, targetY, targetWidth, targetHeight, true);
             if (overlayWindows.TryGetValue(windowHandle, out var overlay))
             {
                 User32.ShowWindow(overlay, User32.SW_SHOW);
-                UpdateOverlayPosition(windowHandle);
             }
-            ShowEdgeOverlaysForType(windowHandle, windowType);
+            PositionEmbeddedWindow(windowHandle, processId);
             EnableLoginMovementFreeze(windowHandle);
         }
 
@@ -166,7 +173,7 @@ namespace MulWeChat.Core.Services.Implementations
         }
 
         /// <summary>
-        /// 在窗口四边显示边缘遮罩，覆盖微信自身的边框
+        /// 在窗口四边显示边缘遮罩，覆盖微信自身的边框；同一窗口已有遮罩时只调整其位置
         /// </summary>
         private void ShowEdgeOverlaysForType(IntPtr hWnd, WeChatWindowType type)
         {
@@ -174,21 +181,40 @@ namespace MulWeChat.Core.Services.Implementations
             {
                 DestroyEdgeOverlaysForType(currentEdgeOverlayVisibleType);
             }
-            DestroyEdgeOverlaysForType(type);
 
             User32.GetClientRect(hWnd, out RECT rc);
             int width = rc.Right - rc.Left;
             int height = rc.Bottom - rc.Top;
-            if (width <= 0 || height <= 0) return;
-            int thickness = GetEdgeThicknessForType(hWnd, type);
-
-            edgeOverlayWindowsByType[type] = new OverlayEdges
+            if (width <= 0 || height <= 0)
             {
-                Top = CreateOverlayChild(hWnd, 0, 0, width, thickness),
-                Left = CreateOverlayChild(hWnd, 0, 0, thickness, height),
-                Right = CreateOverlayChild(hWnd, width - thickness, 0, thickness, height),
-                Bottom = CreateOverlayChild(hWnd, 0, height - thickness, width, thickness)
+                DestroyEdgeOverlaysForType(type);
+                return;
+            }
+            int thickness = GetEdgeThicknessForType(hWnd, type);
+            var bounds = new[]
+            {
+                (x: 0, y: 0, w: width, h: thickness),
+                (x: 0, y: 0, w: thickness, h: height),
+                (x: width - thickness, y: 0, w: thickness, h: height),
+                (x: 0, y: height - thickness, w: width, h: thickness)
             };
+
+            if (edgeOverlayWindowsByType.TryGetValue(type, out var edges) && edgeOverlayParents.TryGetValue(type, out var parent)
+                && parent == hWnd && User32.IsWindow(edges.Top))
+            {
+                var handles = new[] { edges.Top, edges.Left, edges.Right, edges.Bottom };
+                for (int i = 0; i < handles.Length; i++)
+                {
+                    User32.MoveWindow(handles[i], bounds[i].x, bounds[i].y, bounds[i].w, bounds[i].h, true);
+                }
+            }
+            else
+            {
+                DestroyEdgeOverlaysForType(type);
+                var created = bounds.Select(b => CreateOverlayChild(hWnd, b.x, b.y, b.w, b.h)).ToArray();
+                edgeOverlayWindowsByType[type] = new OverlayEdges { Top = created[0], Left = created[1], Right = created[2], Bottom = created[3] };
+                edgeOverlayParents[type] = hWnd;
+            }
             currentEdgeOverlayVisibleType = type;
         }
 
@@ -200,6 +226,7 @@ namespace MulWeChat.Core.Services.Implementations
                 if (edge != IntPtr.Zero) User32.DestroyWindow(edge);
             }
             edgeOverlayWindowsByType.Remove(type);
+            edgeOverlayParents.Remove(type);
         }
 
         /// <summary>
