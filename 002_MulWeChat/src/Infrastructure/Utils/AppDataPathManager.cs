@@ -1,9 +1,10 @@
 /*
  * One data root for the program under the user's application data folder (MulWeChat), with a
- * folder per kind of file, each created on first use. Shipped resources (emoji images, the login
+ * folder per kind of file, each created once, on first use. Shipped resources (emoji images, the login
  * page) sit in the Resources folder beside the program.
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 
 namespace MulWeChat.Infrastructure.Utils
@@ -13,6 +14,11 @@ namespace MulWeChat.Infrastructure.Utils
     /// </summary>
     public static class AppDataPathManager
     {
+        /// <summary>
+        /// 已创建过的目录，避免每次访问（如每条日志）都去创建
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, string> CreatedDirectories = new ConcurrentDictionary<string, string>();
+
         /// <summary>
         /// 数据根目录：%APPDATA%\MulWeChat
         /// </summary>
@@ -62,8 +68,11 @@ namespace MulWeChat.Infrastructure.Utils
 
         private static string Ensure(string directory)
         {
-            Directory.CreateDirectory(directory);
-            return directory;
+            return CreatedDirectories.GetOrAdd(directory, d =>
+            {
+                Directory.CreateDirectory(d);
+                return d;
+            });
         }
     }
 }

@@ -31,8 +31,10 @@ namespace MulWeChat.Infrastructure.Utils
         /// </summary>
         public static string? ExtractCurrentWxIdFromConfig()
         {
-            var configFile = Path.Combine(Store.LiveDirectory ?? string.Empty, "config.data");
-            if (Store.LiveDirectory == null || !File.Exists(configFile)) return null;
+            var liveDirectory = Store.LiveDirectory;
+            if (liveDirectory == null) return null;
+            var configFile = Path.Combine(liveDirectory, "config.data");
+            if (!File.Exists(configFile)) return null;
             var text = Encoding.UTF8.GetString(File.ReadAllBytes(configFile));
             var match = Regex.Match(text, @"wxid_[A-Za-z0-9_-]+");
             return match.Success ? match.Value : null;
