@@ -93,20 +93,7 @@ namespace MulWeChat.Views
                 AlipayWebView.NavigationCompleted += AlipayWebView_NavigationCompleted;
 
                 // 初始化完成后才导航：支付宝订单地址出现或变化时打开支付页面
-                void NavigateToPaymentPage()
-                {
-                    if (Uri.TryCreate(_viewModel?.AlipayPaymentUrl, UriKind.Absolute, out var paymentUri))
-                        AlipayWebView.Source = paymentUri;
-                }
-                if (_viewModel != null)
-                {
-                    _viewModel.PropertyChanged += (_, args) =>
-                    {
-                        if (args.PropertyName == nameof(_viewModel.AlipayPaymentUrl))
-                            Dispatcher.InvokeAsync(NavigateToPaymentPage);
-                    };
-                }
-                NavigateToPaymentPage();
+                PaymentPageNavigation.Follow(AlipayWebView, _viewModel, nameof(RetentionDialogViewModel.AlipayPaymentUrl), () => _viewModel?.AlipayPaymentUrl);
             }
             catch (Exception ex)
             {
