@@ -43,7 +43,15 @@ namespace MaterialDesignThemes.Wpf
             {
                 Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0)),
                 Visibility = Visibility.Collapsed,
-                Child = _dialogPresenter
+                // The dialog content sits on a white card.
+                Child = new Border
+                {
+                    Background = Brushes.White,
+                    CornerRadius = new CornerRadius(4),
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Child = _dialogPresenter
+                }
             };
             var root = new FrameworkElementFactory(typeof(Grid));
             root.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));

@@ -98,6 +98,15 @@ namespace MulWeChat.Tests
         }
 
         [Fact]
+        public void MutantHandlesAreFoundInBothHandleListingForms()
+        {
+            var listing = "WeChat.exe  pid: 1234  type: Mutant  1F0: \\Sessions\\1\\BaseNamedObjects\\_WeChat_App_Instance_Identity_Mutex_Name\r\n"
+                        + "  2A4: Mutant  \\Sessions\\1\\BaseNamedObjects\\_WeChat_App_Instance_Identity_Mutex_Name\r\n"
+                        + "  2B0: File  C:\\Users\\me\\Documents\r\n";
+            Assert.Equal(new[] { "1F0", "2A4" }, Core.Services.Implementations.WeChatMultiInstanceService.FindMutantHandles(listing));
+        }
+
+        [Fact]
         public void FirstRunIsOverOnceMarked()
         {
             var firstRun = TestEnvironment.CreateContainer().Resolve<IFirstRunService>();

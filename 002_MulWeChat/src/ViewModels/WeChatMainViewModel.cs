@@ -450,6 +450,11 @@ namespace MulWeChat.ViewModels
                     ShowLoginContent = false;
                     ShowWeChatContent = true;
                     MessageMonitorLogger.LogDiagInfo($"登录处理成功，已切换到微信窗口显示，进程ID: {e.ProcessId}");
+                    // 会员提示标记在登录处理时才设置，嵌入时的蒙版判断早于它
+                    if (e.ProcessId == CurrentVisibleProcessId)
+                    {
+                        Task.Run(async () => await WeChatMainOverlayWindow.ShowAsync(e.ProcessId));
+                    }
                 }
                 else
                 {

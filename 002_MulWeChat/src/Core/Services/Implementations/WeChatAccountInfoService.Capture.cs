@@ -22,6 +22,11 @@ namespace MulWeChat.Core.Services.Implementations
                 var hWnd = WindowHelper.FindMainWeChatWindow(processId);
                 if (hWnd == IntPtr.Zero)
                 {
+                    // 主窗口已嵌入面板，不再是顶层窗口
+                    hWnd = _weChatInstanceManagerService.FindWeChatInstance(processId)?.WindowHandle ?? IntPtr.Zero;
+                }
+                if (hWnd == IntPtr.Zero)
+                {
                     MessageMonitorLogger.LogDiagWarning($"未找到主窗口，无法截取头像，PID: {processId}，WxId: {wxId}");
                     return false;
                 }

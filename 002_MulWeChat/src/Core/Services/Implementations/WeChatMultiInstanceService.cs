@@ -25,7 +25,8 @@ namespace MulWeChat.Core.Services.Implementations
             [WeChatVersion.Version40] = ("Weixin", "XWeChat_App_Instance_Identity_Mutex_Name")
         };
 
-        private static readonly Regex HandleLine = new Regex(@"^\s*([0-9A-Fa-f]+):\s*Mutant", RegexOptions.Multiline);
+        // handle.exe lists "  1F0: Mutant  \Sessions\..." or, when a name is given, "WeChat.exe  pid: 1234  type: Mutant  1F0: \Sessions\..."
+        private static readonly Regex HandleLine = new Regex(@"^\s*(?<h>[0-9A-Fa-f]+):\s*Mutant|type:\s*Mutant\s+(?<h>[0-9A-Fa-f]+):", RegexOptions.Multiline);
 
         public event EventHandler<MultiInstanceEventArgs>? MutexCreated;
         public event EventHandler<MultiInstanceEventArgs>? MutexReleased;
@@ -62,7 +63,7 @@ namespace MulWeChat.Core.Services.Implementations
                     var (exePath, workDir) = ProcessHandleHelper.PrepareHandleExecutableVariantForWritableRun(variant);
                     var listing = RunHandle(exePath, workDir, $"-accepteula -a -p {processId} {mutexName}");
                     if (listing == null) continue;
-                    var handles = HandleLine.Matches(listing).Select(m => m.Groups[1].Value).ToList();
+                    var handles = FindMutantHandles(listing);
                     foreach (var handle in handles)
                     {
                         RunHandle(exePath, workDir, $"-accepteula -c {handle} -p {processId} -y");
@@ -76,6 +77,8 @@ namespace MulWeChat.Core.Services.Implementations
             }
             return false;
         }
+
+        internal static List<string> FindMutantHandles(string listing) => HandleLine.Matches(listing).Select(m => m.Groups["h"].Value).ToList();
 
         private static string? RunHandle(string exePath, string? workDir, string arguments)
         {
