@@ -171,12 +171,8 @@ namespace MulWeChat.ViewModels
         private string _orderStatus = "未创建";
 
         // 每日价格
-        private string _yearlyDailyPrice = "¥0/天";
-        /// <summary>
-        /// Whole-yuan per-day texts; UpdatePriceInfoFromConfig floors the daily price, so 0.19
-        /// shows as "¥0/天".
-        /// </summary>
-        private string _monthlyDailyPrice = "¥1/天";
+        private string _yearlyDailyPrice = "¥0.19/天";
+        private string _monthlyDailyPrice = "¥1.30/天";
 
         /// <summary>
         /// 构造函数
@@ -870,13 +866,11 @@ namespace MulWeChat.ViewModels
             // 更新每日价格
             if (yearly != null)
             {
-                // Math.Floor drops the fraction: a daily price of 1.30 shows "¥1/天" and 0.19 shows
-                // "¥0/天". Lifetime has no floored daily text.
-                YearlyDailyPrice = $"¥{Math.Floor(yearly.DailyPrice)}/天";
+                YearlyDailyPrice = $"¥{yearly.DailyPrice:F2}/天";
             }
             if (monthly != null)
             {
-                MonthlyDailyPrice = $"¥{Math.Floor(monthly.DailyPrice)}/天";
+                MonthlyDailyPrice = $"¥{monthly.DailyPrice:F2}/天";
             }
         }
 
@@ -916,14 +910,14 @@ namespace MulWeChat.ViewModels
                     FinalPrice = "69元";
                     OriginalPrice = "169元";
                     DiscountText = "已省100元";
-                    YearlyDailyPrice = "¥0/天";
+                    YearlyDailyPrice = "¥0.19/天";
                     break;
                 case "monthly":
                 default:
                     FinalPrice = "39元";
                     OriginalPrice = "59元";
                     DiscountText = "已省20元";
-                    MonthlyDailyPrice = "¥1/天";
+                    MonthlyDailyPrice = "¥1.30/天";
                     break;
             }
         }

@@ -11,7 +11,7 @@ namespace MulWeChat.Views
 {
     internal static class PaymentPageNavigation
     {
-        public static void Follow(WebView2 webView, INotifyPropertyChanged? viewModel, string propertyName, Func<string?> paymentUrl)
+        public static void Follow(WebView2CompositionControl webView, INotifyPropertyChanged? viewModel, string propertyName, Func<string?> paymentUrl)
         {
             void Navigate()
             {
