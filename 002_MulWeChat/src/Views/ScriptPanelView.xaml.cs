@@ -942,10 +942,13 @@ namespace MulWeChat.Views
         private ScriptCategory? GetCategoryFromMenuItem(object sender)
         {
             // Returns a category only when the menu was opened on an Expander; from an item menu
-            // the PlacementTarget is the item control, so the result is null.
+            // the PlacementTarget is the item control, so the result is null. While searching the
+            // Tag holds a filtered copy, so the model's category is looked up by Id.
             var contextMenu = (sender as MenuItem)?.Parent as ContextMenu;
             var expander = contextMenu?.PlacementTarget as Expander;
-            return expander?.Tag as ScriptCategory;
+            if (expander?.Tag is not ScriptCategory tagged) return null;
+            var currentType = _viewModel?.ScriptData?.ScriptTypes?.FirstOrDefault(t => t.Id == (_viewModel?.CurrentTypeId));
+            return currentType?.Categories.FirstOrDefault(c => c.Id == tagged.Id) ?? tagged;
         }
 
         /// <summary>

@@ -1055,8 +1055,8 @@ namespace MulWeChat.Presentation.ViewModels.Pages
         }
         
         /// <summary>
-        /// Edits through the file dialog. It copies any categories the dialog lists that are not
-        /// yet in the model, matched by Id, so a category created by either path appears only once.
+        /// Edits through the file dialog. Categories created in the dialog stay in its own list and
+        /// are copied into the model afterwards, matched by Id, so each appears only once.
         /// The original item is then replaced by the items the dialog built.
         /// </summary>
         private async void EditFileScriptItem(ScriptItem scriptItem, ScriptCategory currentCategory, string fileType)
@@ -1064,8 +1064,7 @@ namespace MulWeChat.Presentation.ViewModels.Pages
             var scriptType = ScriptData?.ScriptTypes?.FirstOrDefault(t => t.Id == CurrentTypeId);
             if (scriptType == null) return;
             
-            var dialog = new FileAddDialog(fileType, FileDialogType.EditFile, scriptItem, 
-                categoryName => AddCategoryWithName(categoryName));
+            var dialog = new FileAddDialog(fileType, FileDialogType.EditFile, scriptItem);
             dialog.SetCategories(scriptType.Categories.ToList(), currentCategory);
             // Execution resumes here only after the file dialog has closed.
             await OverlayWindow.ShowDialogAsync(dialog);

@@ -202,11 +202,10 @@ namespace MulWeChat.Presentation.Views.Controls
             // 加载现有文件
             if (_originalScript?.Contents != null)
             {
-                // Only contents whose Type equals this dialog's kind are loaded; any other
-                // contents are not carried into CreatedItems, which is built solely from
-                // _selectedFiles.
+                // Every non-text content is loaded: a 文件 item may hold an image, video or audio
+                // file, whose content Type follows the extension.
                 var fileContents = _originalScript.Contents
-                    .Where(c => c.Type == _fileType)
+                    .Where(c => c.Type != "text")
                     .ToList();
 
                 foreach (var content in fileContents)

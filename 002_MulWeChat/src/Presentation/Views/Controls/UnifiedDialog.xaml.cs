@@ -1299,8 +1299,16 @@ namespace MulWeChat.Presentation.Views.Controls
                             // TextBlock. ToList snapshots the source Inlines before the loop.
                             if (inline is Run run)
                             {
-                                // 文本Run
-                                paragraph.Inlines.Add(new Run(run.Text));
+                                // 文本Run，每个换行符成为一个 LineBreak
+                                var lines = run.Text.Split('\n');
+                                for (int i = 0; i < lines.Length; i++)
+                                {
+                                    if (i > 0)
+                                    {
+                                        paragraph.Inlines.Add(new LineBreak());
+                                    }
+                                    paragraph.Inlines.Add(new Run(lines[i]));
+                                }
                             }
                             else if (inline is InlineUIContainer container && container.Child is Image image)
                             {
@@ -1348,18 +1356,25 @@ namespace MulWeChat.Presentation.Views.Controls
 
         private string GetRichTextBoxContent()
         {
-            // Serializes the whole document in order. Run text is appended as is, each
-            // numeric-named emoji image becomes its code, and other inline kinds add nothing.
+            // Serializes the whole document in order. Run text is appended as is, paragraphs and
+            // line breaks become "\n", each numeric-named emoji image becomes its code, and other
+            // inline kinds add nothing.
             // Copy, cut, validation and confirm all use this.
             try
             {
                 var sb = new System.Text.StringBuilder();
+                int paragraphCount = 0;
 
                 foreach (Block block in ContentRichTextBox.Document.Blocks)
                 {
                     // 显式使用全名避免命名冲突
                     if (block is System.Windows.Documents.Paragraph paragraph)
                     {
+                        // 段落之间换行
+                        if (paragraphCount++ > 0)
+                        {
+                            sb.Append('\n');
+                        }
                         foreach (Inline inline in paragraph.Inlines)
                         {
                             // 处理文本内容
@@ -1368,6 +1383,10 @@ namespace MulWeChat.Presentation.Views.Controls
                                 // For Run "Hi", then image 12.png, then Run "!", the output is
                                 // "Hi", the code for index 12, then "!".
                                 sb.Append(run.Text);
+                            }
+                            else if (inline is LineBreak)
+                            {
+                                sb.Append('\n');
                             }
                             // 处理表情图片
                             else if (inline is InlineUIContainer uiContainer && uiContainer.Child is System.Windows.Controls.Image image)
