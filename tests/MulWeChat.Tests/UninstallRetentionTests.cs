@@ -53,6 +53,20 @@ namespace MulWeChat.Tests
         }
 
         [Fact]
+        public void ViewModelSavingItsEarlierCopyKeepsTheStartedCountdown()
+        {
+            if (File.Exists(ConfigManager.ConfigFilePath)) File.Delete(ConfigManager.ConfigFilePath);
+            // 视图模型的顺序：先读配置，再开始倒计时，价格到达后保存先前读到的副本
+            var config = ConfigManager.LoadConfig();
+            var endTime = new ConfigurationService().GetCountdownEndTime();
+            config.Price = 21m;
+            ConfigManager.SaveConfig(config);
+
+            Assert.Equal(endTime, new ConfigurationService().GetCountdownEndTime());
+            Assert.Equal(21m, new ConfigurationService().GetPrice());
+        }
+
+        [Fact]
         public void CorruptConfigFileGivesTheDefaults()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigManager.ConfigFilePath)!);

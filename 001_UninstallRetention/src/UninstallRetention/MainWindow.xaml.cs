@@ -179,7 +179,7 @@ public partial class MainWindow : Window
             var assembly = Assembly.GetExecutingAssembly();
             var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? assembly.GetName().Version?.ToString() ?? "1.0.0";
 
-            var url = "https://api.example/api/version/mode/?version=" + Uri.EscapeDataString(version);
+            var url = PricingService.BaseUrl + "/api/version/mode/?version=" + Uri.EscapeDataString(version);
             using var client = new HttpClient();
             var response = await client.GetAsync(url);
             var content = await response.Content.ReadAsStringAsync();

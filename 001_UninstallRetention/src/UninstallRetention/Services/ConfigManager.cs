@@ -32,10 +32,19 @@ public static class ConfigManager
         return new CountdownConfig();
     }
 
+    /// <summary>
+    /// 保存配置；调用方在倒计时开始前读取的副本不会清掉已保存的倒计时
+    /// </summary>
     public static void SaveConfig(CountdownConfig config)
     {
         try
         {
+            var saved = LoadConfig();
+            if (!config.IsActive && saved.IsActive)
+            {
+                config.EndTime = saved.EndTime;
+                config.IsActive = true;
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
             File.WriteAllText(ConfigFilePath, JsonSerializer.Serialize(config, new JsonSerializerOptions { WriteIndented = true }));
         }

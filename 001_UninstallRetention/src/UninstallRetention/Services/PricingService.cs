@@ -12,7 +12,7 @@ public class PricingService
 {
     private static readonly HttpClient HttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
-    private static string BaseUrl
+    internal static string BaseUrl
     {
         get
         {
