@@ -947,8 +947,7 @@ namespace MulWeChat.Views
             var contextMenu = (sender as MenuItem)?.Parent as ContextMenu;
             var expander = contextMenu?.PlacementTarget as Expander;
             if (expander?.Tag is not ScriptCategory tagged) return null;
-            var currentType = _viewModel?.ScriptData?.ScriptTypes?.FirstOrDefault(t => t.Id == (_viewModel?.CurrentTypeId));
-            return currentType?.Categories.FirstOrDefault(c => c.Id == tagged.Id) ?? tagged;
+            return _viewModel?.CurrentCategories.FirstOrDefault(c => c.Id == tagged.Id) ?? tagged;
         }
 
         /// <summary>
