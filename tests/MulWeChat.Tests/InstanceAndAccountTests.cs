@@ -36,6 +36,31 @@ namespace MulWeChat.Tests
         }
 
         [Fact]
+        public void MainContentFollowsTheInstanceListAgainAfterNavigatingBack()
+        {
+            var manager = TestEnvironment.CreateContainer().Resolve<IWeChatInstanceManagerService>();
+            var mainContent = new ViewModels.MainContentViewModel(new NoRegions(), manager);
+            var notifications = 0;
+            mainContent.PropertyChanged += (_, e) => { if (e.PropertyName == "HasOnlineInstances") notifications++; };
+
+            mainContent.OnNavigatedTo(null!);
+            mainContent.OnNavigatedFrom(null!);
+            mainContent.OnNavigatedTo(null!);
+            manager.AddWeChatInstance(201, null, true, WeChatLaunchSource.Internal);
+
+            Assert.Equal(1, notifications);
+            Assert.True(mainContent.HasOnlineInstances);
+        }
+
+        /// <summary>
+        /// 不显示任何视图的区域管理器
+        /// </summary>
+        private sealed class NoRegions : Prism.Regions.IRegionManager
+        {
+            public void RequestNavigate(string regionName, string source) { }
+        }
+
+        [Fact]
         public void LoggedInAccountsAreRecordedAndCleared()
         {
             var manager = TestEnvironment.CreateContainer().Resolve<IWeChatInstanceManagerService>();

@@ -41,6 +41,17 @@ namespace MulWeChat.Tests
         }
 
         [Fact]
+        public async Task UnreadableLibraryIsShownAsDefaultsButNotOverwritten()
+        {
+            File.WriteAllText(ScriptsPath, "{ not json");
+            var panel = await LoadPanelAsync();
+            Assert.NotEmpty(panel.CurrentCategories);
+
+            Assert.True(panel.AddCategoryWithName("新分类"));
+            Assert.Equal("{ not json", File.ReadAllText(ScriptsPath));
+        }
+
+        [Fact]
         public async Task ExportedArchiveHoldsTheLibraryAndItsMediaUnderFiles()
         {
             var mediaDir = Directory.CreateTempSubdirectory("media-").FullName;

@@ -43,6 +43,29 @@ namespace MulWeChat.Tests
             Assert.False(await new UninstallRetentionIpcService().SendRetentionRequestAsync());
         }
 
+        [Fact]
+        public async Task DisposeOnABlockedUiThreadDoesNotHang()
+        {
+            var listener = new UninstallRetentionIpcService();
+            Assert.True(await listener.StartAsync());
+            await Task.Delay(200);
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+                listener.Dispose();
+            }) { IsBackground = true };
+            uiThread.Start();
+            Assert.True(uiThread.Join(5000));
+        }
+
+        /// <summary>
+        /// 被 Dispose 阻塞的 UI 线程不会执行投递给它的后续操作
+        /// </summary>
+        private sealed class BlockedUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object? state) { }
+        }
+
         private static async Task SendRawAsync(string message)
         {
             for (int attempt = 0; ; attempt++)

@@ -217,8 +217,13 @@ public partial class MainWindow : Window
         // 显示卸载进度面板
         ShowUninstallProgress();
 
-        // 开始真正的卸载过程
-        await StartUninstallWithProgress();
+        // 开始真正的卸载过程；卸载程序没有运行时回到续命面板，不显示告别面板
+        if (!await StartUninstallWithProgress())
+        {
+            UninstallProgressPanel.Visibility = Visibility.Collapsed;
+            RetentionPanel.Visibility = Visibility.Visible;
+            return;
+        }
 
         // 卸载完成后显示告别面板
         ShowGoodbyePanel();
@@ -247,7 +252,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 执行卸载功能
     /// </summary>
-    private async Task StartUninstallWithProgress()
+    private async Task<bool> StartUninstallWithProgress()
     {
         bool uninstallCompleted = false;
         Random random = new Random();
@@ -293,7 +298,8 @@ public partial class MainWindow : Window
         }
 
         // 确保卸载程序完全完成
-        await uninstallTask;
+        if (!await uninstallTask)
+            return false;
 
         // 最终设置为100%
         Dispatcher.Invoke(() =>
@@ -304,12 +310,13 @@ public partial class MainWindow : Window
 
         // 短暂显示100%完成状态
         await Task.Delay(500);
+        return true;
     }
 
     /// <summary>
     /// 执行实际的卸载过程
     /// </summary>
-    private async Task StartUninstallProcess()
+    private async Task<bool> StartUninstallProcess()
     {
         try
         {
@@ -332,8 +339,12 @@ public partial class MainWindow : Window
                 {
                     // 异步等待卸载程序完成
                     await Task.Run(() => process.WaitForExit());
+                    return true;
                 }
             }
+
+            Dispatcher.Invoke(() => MessageBox.Show("未找到卸载程序：" + uninstallPath, "错误", MessageBoxButton.OK, MessageBoxImage.Error));
+            return false;
         }
         catch (Exception ex)
         {
@@ -342,6 +353,7 @@ public partial class MainWindow : Window
             {
                 MessageBox.Show("卸载过程中出现错误：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             });
+            return false;
         }
     }
 

@@ -335,12 +335,19 @@ namespace MulWeChat.ViewModels
                     }
                     
                     // 终止进程
-                    var process = System.Diagnostics.Process.GetProcessById(instance.ProcessId);
-                    // The HasExited check keeps Kill from being called on a process that has
-                    // already ended.
-                    if (!process.HasExited)
+                    try
                     {
-                        process.Kill();
+                        using var process = System.Diagnostics.Process.GetProcessById(instance.ProcessId);
+                        // The HasExited check keeps Kill from being called on a process that has
+                        // already ended.
+                        if (!process.HasExited)
+                        {
+                            process.Kill();
+                        }
+                    }
+                    catch (ArgumentException)
+                    {
+                        // 进程已退出，仍从列表中删除
                     }
 
                     // 从列表中删除
@@ -487,8 +494,15 @@ namespace MulWeChat.ViewModels
             // 切换到UI线程
             System.Windows.Application.Current.Dispatcher.Invoke(async () =>
             {
-                // 使用登录处理服务来处理登录成功事件（内部启动的微信）
-                await _weChatLoginHandlerService.HandleLoginSuccess(e.ProcessId, WeChatLaunchSource.Internal);
+                try
+                {
+                    // 使用登录处理服务来处理登录成功事件（内部启动的微信）
+                    await _weChatLoginHandlerService.HandleLoginSuccess(e.ProcessId, WeChatLaunchSource.Internal);
+                }
+                catch (Exception ex)
+                {
+                    MessageMonitorLogger.LogDiagError($"处理登录成功失败，进程ID: {e.ProcessId}，错误: {ex.Message}");
+                }
             });
         }
 

@@ -73,6 +73,10 @@ namespace MulWeChat.ViewModels
         /// </summary>
         public void OnNavigatedTo(NavigationContext navigationContext)
         {
+            // 重新订阅离开导航时取消的实例变更事件（先取消，避免重复订阅）
+            _weChatInstanceManagerService.InstanceChanged -= OnInstanceChanged;
+            _weChatInstanceManagerService.InstanceChanged += OnInstanceChanged;
+
             // 只有在第一次导航到当前ViewModel时才导航到子区域
             if (!_hasNavigatedToSubRegions)
             {
@@ -110,7 +114,7 @@ namespace MulWeChat.ViewModels
             if (_weChatInstanceManagerService != null)
             {
                 // Without this, the manager's event would keep calling this view model after it
-                // has left.
+                // has left; OnNavigatedTo subscribes again when it returns.
                 _weChatInstanceManagerService.InstanceChanged -= OnInstanceChanged;
             }
             

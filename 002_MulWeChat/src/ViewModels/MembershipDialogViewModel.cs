@@ -647,9 +647,8 @@ namespace MulWeChat.ViewModels
                 cachedOrders = _paymentService.GetCachedOrders();
             }
 
-            // Polling starts even if the cache is still empty; in that case the first tick finds
-            // no orders and stops the timer, and polling stays off until StartOrderStatusPolling
-            // is called again.
+            // Polling starts even if the cache is still empty; in that case the ticks skip the
+            // query until the orders are cached.
             StartOrderStatusPolling();
         }
 
@@ -934,9 +933,18 @@ namespace MulWeChat.ViewModels
                 // 在UI线程更新状态
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    IsLoadingQRCode = true;
-                    QRCodeStatus = $"正在创建{(paymentType == "wechat" ? "微信" : "支付宝")}订单...";
-                    IsQRCodeVisible = false;
+                    if (paymentType == "wechat")
+                    {
+                        IsLoadingQRCode = true;
+                        QRCodeStatus = "正在创建微信订单...";
+                        IsQRCodeVisible = false;
+                    }
+                    else
+                    {
+                        IsLoadingAlipayQRCode = true;
+                        AlipayQRCodeStatus = "正在创建支付宝订单...";
+                        IsAlipayWebViewVisible = false;
+                    }
                 });
 
                 // 检查是否已有缓存的订单
@@ -1002,10 +1010,19 @@ namespace MulWeChat.ViewModels
                 {
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
-                        IsLoadingQRCode = false;
                         // result.Error is shown to the user exactly as returned.
-                        QRCodeStatus = $"创建订单失败: {result.Error}";
-                        OrderStatus = "创建失败";
+                        if (paymentType == "wechat")
+                        {
+                            IsLoadingQRCode = false;
+                            QRCodeStatus = $"创建订单失败: {result.Error}";
+                            OrderStatus = "创建失败";
+                        }
+                        else
+                        {
+                            IsLoadingAlipayQRCode = false;
+                            AlipayQRCodeStatus = $"创建订单失败: {result.Error}";
+                            AlipayOrderStatus = "创建失败";
+                        }
                     });
                 }
             }
@@ -1014,9 +1031,18 @@ namespace MulWeChat.ViewModels
                 // 在UI线程更新状态
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    IsLoadingQRCode = false;
-                    QRCodeStatus = $"创建订单异常: {ex.Message}";
-                    OrderStatus = "异常";
+                    if (paymentType == "wechat")
+                    {
+                        IsLoadingQRCode = false;
+                        QRCodeStatus = $"创建订单异常: {ex.Message}";
+                        OrderStatus = "异常";
+                    }
+                    else
+                    {
+                        IsLoadingAlipayQRCode = false;
+                        AlipayQRCodeStatus = $"创建订单异常: {ex.Message}";
+                        AlipayOrderStatus = "异常";
+                    }
                 });
             }
         }
@@ -1124,6 +1150,10 @@ namespace MulWeChat.ViewModels
                 }
                 
                 stopwatch.Stop();
+
+                // 套餐已切换：较早的请求不再更新界面
+                if (planType != SelectedPackage)
+                    return;
 
                 if (result.Success && result.Data != null)
                 {
@@ -1289,9 +1319,9 @@ namespace MulWeChat.ViewModels
             {
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    IsLoadingQRCode = false;
-                    QRCodeStatus = $"创建支付宝订单异常: {ex.Message}";
-                    OrderStatus = "异常";
+                    IsLoadingAlipayQRCode = false;
+                    AlipayQRCodeStatus = $"创建支付宝订单异常: {ex.Message}";
+                    AlipayOrderStatus = "异常";
                 });
             }
         }
@@ -1416,8 +1446,8 @@ namespace MulWeChat.ViewModels
 
             // 检查是否已有创建好的订单
             var cachedOrders = _paymentService.GetCachedOrders();
-            // Only the WeChat key is checked: if a lifetime WeChat order exists, only the WeChat
-            // QR code is shown and the Alipay display is left as it is; otherwise both orders are
+            // Only the WeChat key is checked: if a lifetime WeChat order exists, its QR code is
+            // shown and the Alipay page is switched to lifetime as well; otherwise both orders are
             // created.
             var wechatCacheKey = $"wechat_{SelectedPackage}";
 
@@ -1432,6 +1462,7 @@ namespace MulWeChat.ViewModels
 
                 // paymentType defaults to "wechat" here.
                 await GenerateQRCodeAsync(existingOrder.CodeUrl);
+                await CreateOrderAsync(SelectedPackage, "alipay");
             }
             else
             {
@@ -1551,11 +1582,10 @@ namespace MulWeChat.ViewModels
                 // Any failure during a tick is swallowed and the timer keeps running, so the next
                 // tick tries again.
                 var cachedOrders = _paymentService.GetCachedOrders();
-                // An empty cache, for example after Cleanup, stops polling until
-                // StartOrderStatusPolling runs again.
+                // An empty cache, for example while the orders are still being created, only skips
+                // this tick; Cleanup stops the timer.
                 if (cachedOrders.Count == 0)
                 {
-                    _orderStatusTimer?.Stop();
                     return;
                 }
 
@@ -1844,8 +1874,8 @@ namespace MulWeChat.ViewModels
             // Stops both timers; the static end time is kept, so the next dialog continues the
             // same countdown.
             _countdownTimer?.Stop();
-            // Once the cache is cleared, a later poll tick finds it empty and stops, and the next
-            // dialog's constructor finds no cached orders and creates new ones.
+            // Once the cache is cleared, the next dialog's constructor finds no cached orders and
+            // creates new ones.
             _orderStatusTimer?.Stop();
 
             // 清理订单缓存

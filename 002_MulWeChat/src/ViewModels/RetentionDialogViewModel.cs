@@ -49,6 +49,11 @@ namespace MulWeChat.ViewModels
         /// </summary>
         private DispatcherTimer? _orderStatusTimer;
 
+        /// <summary>
+        /// 对话框是否已清理（关闭）
+        /// </summary>
+        private bool _isCleanedUp;
+
         #region 二维码相关属性
 
         private BitmapImage? _weChatQRCodeImage;
@@ -308,8 +313,9 @@ namespace MulWeChat.ViewModels
             // 异步初始化，不阻塞弹窗显示
             await AutoCreateOrdersAsync();
             
-            // 启动订单状态轮询
-            StartOrderStatusPolling();
+            // 启动订单状态轮询（对话框已关闭时不再启动）
+            if (!_isCleanedUp)
+                StartOrderStatusPolling();
         }
 
         /// <summary>
@@ -343,8 +349,10 @@ namespace MulWeChat.ViewModels
         /// </summary>
         public void Cleanup()
         {
-            // Stopping the timer ends polling. Clearing the order cache means a later tick, or
-            // another instance, finds no orders and returns at once.
+            // Stopping the timer ends polling, and the flag keeps an order creation still running
+            // from starting it again. Clearing the order cache means a later tick, or another
+            // instance, finds no orders and returns at once.
+            _isCleanedUp = true;
             _orderStatusTimer?.Stop();
             _paymentService.ClearOrderCache();
         }

@@ -1,7 +1,8 @@
 /*
  * Lets the user view, change and save two stored paths: the client's program path and its data
- * folder. The constructor reads both from ConfigurationHelper. The browse commands open a folder
- * picker that starts at the current value. Save validates both paths, writes them and persists the
+ * folder. The constructor reads both from ConfigurationHelper. The browse commands open a file
+ * picker for the program and a folder picker for the data folder, each starting at the current
+ * value. Save validates both paths, writes them and persists the
  * configuration, and only then closes the surrounding DialogHost. Cancel and close do not write
  * anything, so edits are kept only after a successful Save.
  */
@@ -123,21 +124,21 @@ namespace MulWeChat.ViewModels
             try
             {
                 // The using declaration disposes the WinForms dialog when the method returns.
-                using var dialog = new FolderBrowserDialog();
-                dialog.Description = "请选择微信应用程序安装目录";
-                dialog.ShowNewFolderButton = false;
+                using var dialog = new OpenFileDialog();
+                dialog.Title = "请选择微信应用程序";
+                dialog.Filter = "可执行文件 (*.exe)|*.exe";
                 
                 // Preselects the current path so the picker opens there. An empty path leaves the
                 // picker's default.
                 if (!string.IsNullOrEmpty(WeChatAppPath))
                 {
-                    dialog.SelectedPath = WeChatAppPath;
+                    dialog.FileName = WeChatAppPath;
                 }
 
                 // Only OK changes the path, so a cancelled picker keeps the old value.
                 if (dialog.ShowDialog() == DialogResult.OK)
                 {
-                    WeChatAppPath = dialog.SelectedPath;
+                    WeChatAppPath = dialog.FileName;
                 }
             }
             catch (Exception)

@@ -373,10 +373,10 @@ namespace MulWeChat.ViewModels
                 
                 var avatar = await _avatarCacheService.GetAvatarAsync(avatarUrl, UserId);
                 
-                // A null result or an exception leaves the current image, which is either the
-                // default or an earlier avatar, in place. The finally block always clears the
-                // loading flag.
-                if (avatar != null)
+                // A null result, an exception or a URL that is no longer the current one (after a
+                // logout or another login) leaves the current image in place. The finally block
+                // always clears the loading flag.
+                if (avatar != null && avatarUrl == _avatarUrl)
                 {
                     UserAvatar = avatar;
                 }

@@ -185,19 +185,25 @@ namespace MulWeChat.ViewModels
                                 // 4.0版本：直接检查并加载本地头像
                                 if (!string.IsNullOrEmpty(account.LocalAvatarPath) && File.Exists(account.LocalAvatarPath))
                                 {
-                                    // Unlike LoadAvatar, this branch has no catch of its own. An
-                                    // exception here goes to the outer handler, and the remaining
-                                    // accounts are not added.
-                                    var avatarBitmap = new BitmapImage();
-                                    avatarBitmap.BeginInit();
-                                    avatarBitmap.UriSource = new Uri(account.LocalAvatarPath);
-                                    // OnLoad reads the whole file during EndInit, so the file is
-                                    // not held open afterwards. Freeze makes the image immutable
-                                    // so any thread can use it.
-                                    avatarBitmap.CacheOption = BitmapCacheOption.OnLoad;
-                                    avatarBitmap.EndInit();
-                                    avatarBitmap.Freeze();
-                                    viewModel.AvatarImage = avatarBitmap;
+                                    // Like LoadAvatar, a path or image that cannot be loaded
+                                    // gives the default image for this one account.
+                                    try
+                                    {
+                                        var avatarBitmap = new BitmapImage();
+                                        avatarBitmap.BeginInit();
+                                        avatarBitmap.UriSource = new Uri(Path.GetFullPath(account.LocalAvatarPath));
+                                        // OnLoad reads the whole file during EndInit, so the file is
+                                        // not held open afterwards. Freeze makes the image immutable
+                                        // so any thread can use it.
+                                        avatarBitmap.CacheOption = BitmapCacheOption.OnLoad;
+                                        avatarBitmap.EndInit();
+                                        avatarBitmap.Freeze();
+                                        viewModel.AvatarImage = avatarBitmap;
+                                    }
+                                    catch (Exception)
+                                    {
+                                        viewModel.AvatarImage = GetDefaultAvatar();
+                                    }
                                 }
                                 else
                                 {

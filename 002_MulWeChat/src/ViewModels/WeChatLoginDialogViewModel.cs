@@ -225,6 +225,8 @@ namespace MulWeChat.ViewModels
                         StatusMessage = "创建微信登录页面失败";
                         ShowRetryButtonOnError();
                     });
+                    // 抛给调用方，使其不再显示二维码和轮询
+                    throw;
                 }
             });
         }
@@ -246,13 +248,15 @@ namespace MulWeChat.ViewModels
                     await Task.Delay(2000, cancellationToken); // 2秒间隔
                     attempts++;
 
-                    // The token is not passed to this request, so a cancel is noticed only at the
-                    // next delay or loop check.
+                    // The token is not passed to this request, so a cancel made meanwhile is
+                    // checked right after it returns.
                     var response = await _weChatApiService.GetLoginStatusAsync(_sessionId);
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     if (!response.Success)
                     {
                         StatusMessage = $"查询状态失败: {response.Error}";
+                        ShowRetryButtonOnError();
                         break;
                     }
 
@@ -279,10 +283,12 @@ namespace MulWeChat.ViewModels
 
                         case "cancelled":
                             StatusMessage = "登录已取消";
+                            ShowRetryButtonOnError();
                             return;
 
                         case "expired":
                             StatusMessage = "二维码已过期，请重新获取";
+                            ShowRetryButtonOnError();
                             return;
 
                         default:
@@ -290,6 +296,7 @@ namespace MulWeChat.ViewModels
                             if (!string.IsNullOrEmpty(status.Error))
                             {
                                 StatusMessage = $"登录失败: {status.Error}";
+                                ShowRetryButtonOnError();
                                 return;
                             }
                             // An unknown status with no error text keeps polling.
@@ -312,8 +319,9 @@ namespace MulWeChat.ViewModels
             catch (Exception)
             {
                 // Any other exception, for example from the status request, ends polling with this
-                // generic message and no retry button.
+                // generic message and the retry button.
                 StatusMessage = "网络连接失败";
+                ShowRetryButtonOnError();
             }
         }
 

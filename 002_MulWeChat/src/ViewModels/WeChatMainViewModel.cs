@@ -862,6 +862,7 @@ namespace MulWeChat.ViewModels
                 _weChatLoginMonitorService.WeChatLoginSuccess -= OnWeChatLoginSuccess;
                 _weChatLoginMonitorService.WeChatLogout -= OnWeChatLogout;
                 _weChatLoginMonitorService.WeChatLoginCancelled -= OnWeChatLoginCancelled;
+                _weChatLoginMonitorService.WeChatLoginWindowDetected -= OnWeChatLoginWindowDetected;
             }
 
             if (_weChatLoginHandlerService != null)

@@ -78,9 +78,12 @@ namespace MulWeChat.Views
                 parentWindow = Window.GetWindow(this);
                 if (parentWindow != null)
                 {
+                    // Removed first, so a second load of the control does not attach them twice.
+                    parentWindow.LocationChanged -= ParentWindow_LocationChanged;
                     parentWindow.LocationChanged += ParentWindow_LocationChanged;
 
                     // 窗口关闭事件
+                    parentWindow.Closing -= ParentWindow_Closing;
                     parentWindow.Closing += ParentWindow_Closing;
 
                     // 安装键盘钩子

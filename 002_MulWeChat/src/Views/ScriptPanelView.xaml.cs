@@ -261,14 +261,14 @@ namespace MulWeChat.Views
         /// <summary>
         /// 导入完成事件处理
         /// </summary>
-        private void OnImportCompleted(object? sender, EventArgs e)
+        private async void OnImportCompleted(object? sender, EventArgs e)
         {
-            // RefreshScriptData is async void, so only exceptions raised before its first await
-            // can reach this catch; later ones do not come back here.
+            // RefreshScriptData is awaited, so a failure at any point of the reload reaches this
+            // catch and shows the warning.
             try
             {
                 // 刷新话术列表数据
-                RefreshScriptData();
+                await RefreshScriptData();
             }
             catch (Exception ex)
             {
@@ -280,7 +280,7 @@ namespace MulWeChat.Views
         /// <summary>
         /// 刷新话术数据
         /// </summary>
-        public async void RefreshScriptData()
+        public async System.Threading.Tasks.Task RefreshScriptData()
         {
             try
             {

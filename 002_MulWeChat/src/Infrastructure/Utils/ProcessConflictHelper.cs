@@ -51,6 +51,7 @@ namespace MulWeChat.Infrastructure.Utils
             }
             catch (Exception ex)
             {
+                MessageMonitorLogger.LogDiagWarning($"检查冲突进程失败: {ex.Message}");
             }
         }
 

@@ -42,7 +42,7 @@ namespace MulWeChat.Infrastructure.WinAPI
             /// <param name="onCurrentDesktop">是否在当前桌面上的输出参数</param>
             /// <returns>操作结果代码</returns>
             [PreserveSig]
-            int IsWindowOnCurrentVirtualDesktop(IntPtr topLevelWindow, out bool onCurrentDesktop);
+            int IsWindowOnCurrentVirtualDesktop(IntPtr topLevelWindow, [MarshalAs(UnmanagedType.Bool)] out bool onCurrentDesktop);
         }
 
         /// <summary>

@@ -121,6 +121,10 @@ namespace MulWeChat.Views.Controls
                     HotkeyConfiguration = _backupConfiguration;
                     HotkeyTextBox.Text = _backupConfiguration.ToDisplayString();
                 }
+                else
+                {
+                    HotkeyTextBox.Text = string.Empty;
+                }
             }
         }
 

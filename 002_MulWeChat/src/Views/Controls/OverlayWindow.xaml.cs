@@ -91,10 +91,12 @@ public partial class OverlayWindow : Window
             var helper = new WindowInteropHelper(_parentWindow);
             var screen = WinForms.Screen.FromHandle(helper.Handle);
             var workingArea = screen.WorkingArea;
-            Left = workingArea.Left;
-            Top = workingArea.Top;
-            Width = workingArea.Width;
-            Height = workingArea.Height;
+            // The working area is in device pixels; the DPI scale turns it into WPF units.
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(_parentWindow);
+            Left = workingArea.Left / dpi.DpiScaleX;
+            Top = workingArea.Top / dpi.DpiScaleY;
+            Width = workingArea.Width / dpi.DpiScaleX;
+            Height = workingArea.Height / dpi.DpiScaleY;
         }
         else
         {
@@ -116,6 +118,10 @@ public partial class OverlayWindow : Window
         lock (_dialogCountLock)
             _dialogOperationCount++;
         SetupOverlay();
+        // A running fade-out (the overlay is still marked visible while it fades) and the hide
+        // after it finish first, so this dialog shows and fades in the overlay itself.
+        while (_isFading && _isOverlayVisible)
+            await Task.Delay(10);
         // The overlay is shown at zero opacity only when it is neither visible nor fading;
         // otherwise the one already shown is reused.
         if (!_isOverlayVisible && !_isFading)
@@ -165,6 +171,8 @@ public partial class OverlayWindow : Window
         lock (_dialogCountLock)
             _dialogOperationCount++;
         SetupOverlay();
+        while (_isFading && _isOverlayVisible)
+            await Task.Delay(10);
         if (!_isOverlayVisible && !_isFading)
         {
             Opacity = 0;

@@ -89,6 +89,11 @@ namespace MulWeChat.Views.Controls
         private DependencyPropertyDescriptor _descriptor;
 
         /// <summary>
+        /// 父窗口位置变更处理程序（关闭时用它取消监听）
+        /// </summary>
+        private EventHandler _positionHandler;
+
+        /// <summary>
         /// 设置父窗口
         /// </summary>
         /// <param name="parentWindow">父窗口</param>
@@ -101,7 +106,7 @@ namespace MulWeChat.Views.Controls
                 // with the parent.
                 Owner = _parentWindow;
                 CalcPosition(_parentWindow);
-                // AutoMoving attaches the Left listener only while _descriptor is null, so only
+                // AutoMoving attaches the position listener only while _descriptor is null, so only
                 // the first parent passed here gets it.
                 AutoMoving(_parentWindow);
             }
@@ -186,10 +191,10 @@ namespace MulWeChat.Views.Controls
         {
             if (parentWindow != null && _descriptor == null)
             {
-                // Watches the parent's Left dependency property; the stored descriptor also marks
-                // that a listener is already attached.
+                // Watches the parent's Left and Top dependency properties with one stored handler;
+                // the stored descriptor also marks that a listener is already attached.
                 _descriptor = DependencyPropertyDescriptor.FromProperty(Window.LeftProperty, typeof(Window));
-                _descriptor.AddValueChanged(parentWindow, (o, handle) =>
+                _positionHandler = (o, handle) =>
                 {
                     // Updates only while the overlay is visible, so the stored position can go
                     // stale while it is hidden. A set target element takes priority over the
@@ -211,7 +216,9 @@ namespace MulWeChat.Views.Controls
                             Height = parent.ActualHeight;
                         }
                     }
-                });
+                };
+                _descriptor.AddValueChanged(parentWindow, _positionHandler);
+                DependencyPropertyDescriptor.FromProperty(Window.TopProperty, typeof(Window)).AddValueChanged(parentWindow, _positionHandler);
             }
         }
 
@@ -562,7 +569,8 @@ namespace MulWeChat.Views.Controls
             // Clearing _descriptor lets AutoMoving attach a listener again for a later parent.
             if (_descriptor != null && _parentWindow != null)
             {
-                _descriptor.RemoveValueChanged(_parentWindow, null);
+                _descriptor.RemoveValueChanged(_parentWindow, _positionHandler);
+                DependencyPropertyDescriptor.FromProperty(Window.TopProperty, typeof(Window)).RemoveValueChanged(_parentWindow, _positionHandler);
                 _descriptor = null;
             }
         }

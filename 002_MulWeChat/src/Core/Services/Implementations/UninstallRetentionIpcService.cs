@@ -101,8 +101,9 @@ namespace MulWeChat.Core.Services.Implementations
                 {
                     // Awaited after the pipe is disposed, so the loop has nothing left to block
                     // on; the token source is disposed only once the loop no longer uses its
-                    // token.
-                    await _serverTask;
+                    // token. The continuation does not need the calling thread, so Dispose can
+                    // block the UI thread without a deadlock.
+                    await _serverTask.ConfigureAwait(false);
                 }
 
                 _cancellationTokenSource?.Dispose();

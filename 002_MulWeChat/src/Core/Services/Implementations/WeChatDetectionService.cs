@@ -369,9 +369,9 @@ namespace MulWeChat.Core.Services.Implementations
         /// <returns>是否成功启动</returns>
         public bool LaunchWeChat(string? path = null)
         {
-            // Gives true only when a Process object came back. An empty path, a start that throws,
-            // or a shell start that returns no process all give false.
-            var process = LaunchWeChatWithProcess(path);
+            // Gives true only when a Process object came back, which is then disposed. An empty
+            // path, a start that throws, or a shell start that returns no process all give false.
+            using var process = LaunchWeChatWithProcess(path);
             return process != null;
         }
 

@@ -162,6 +162,7 @@ namespace MulWeChat.Core.Services.Implementations
                 var process = Process.GetProcessById(processId);
                 if (process == null || process.HasExited)
                 {
+                    process?.Dispose();
                     OnEmbedStatusChanged(false);
                     return false;
                 }
@@ -189,6 +190,7 @@ namespace MulWeChat.Core.Services.Implementations
                     targetWindowHandle = process.MainWindowHandle;
                     if (targetWindowHandle == IntPtr.Zero)
                     {
+                        process.Dispose();
                         OnEmbedStatusChanged(false);
                         return false;
                     }

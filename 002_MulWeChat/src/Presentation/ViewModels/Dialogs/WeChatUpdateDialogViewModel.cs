@@ -56,8 +56,9 @@ namespace MulWeChat.Presentation.ViewModels.Dialogs
                     UseShellExecute = true 
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = $"无法打开下载页面：{ex.Message}";
             }
         }
 

@@ -54,6 +54,11 @@ namespace MulWeChat.Presentation.ViewModels.Pages
         /// stay true after a failed load.
         /// </summary>
         private bool _isLoading = false; // 添加加载状态标志
+        /// <summary>
+        /// Set when the existing scripts file could not be read or parsed; SaveScriptData then
+        /// leaves that file as it is instead of writing the defaults over it.
+        /// </summary>
+        private bool _loadFailed;
         
         #endregion
         
@@ -271,14 +276,15 @@ namespace MulWeChat.Presentation.ViewModels.Pages
         
         /// <summary>
         /// Reads the JSON on a worker thread, then refreshes the collections after the await. If
-        /// any step throws, the catch assigns fresh default data without saving it or refreshing
-        /// the lists.
+        /// any step throws, the catch shows fresh default data and marks the load as failed, so
+        /// the unreadable file is not overwritten.
         /// </summary>
         private async System.Threading.Tasks.Task LoadDataAsync()
         {
             try
             {
                 IsLoading = true;
+                _loadFailed = false;
                 // The file read, the deserialize and the first-run save all run off the UI thread.
                 // ScriptData is assigned there too, so its change notification fires from that
                 // thread.
@@ -310,6 +316,8 @@ namespace MulWeChat.Presentation.ViewModels.Pages
             {
                 // 异常处理
                 ScriptData = CreateDefaultScriptData();
+                _loadFailed = true;
+                RefreshCurrentType();
             }
             finally
             {
@@ -534,10 +542,12 @@ namespace MulWeChat.Presentation.ViewModels.Pages
         /// <summary>
         /// Rewrites the whole script tree as indented JSON and creates the data folder first when
         /// it is missing. Every exception is caught and discarded, so callers get no signal when
-        /// the write fails.
+        /// the write fails. Nothing is written while the file that failed to load is kept.
         /// </summary>
         public void SaveScriptData()
         {
+            if (_loadFailed)
+                return;
             try
             {
                 var filePath = AppDataPathManager.GetDataFilePath("scripts.json");
@@ -837,7 +847,7 @@ namespace MulWeChat.Presentation.ViewModels.Pages
                         {
                             contentType = "video";
                         }
-                        else if (new[] { ".mp3", ".wav", ".wma", ".armr" }.Any(ext => ext == fileExtension))
+                        else if (new[] { ".mp3", ".wav", ".wma", ".amr" }.Any(ext => ext == fileExtension))
                         {
                             contentType = "audio";
                         }

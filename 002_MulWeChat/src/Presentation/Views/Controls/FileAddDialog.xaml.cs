@@ -80,7 +80,7 @@ namespace MulWeChat.Presentation.Views.Controls
         {
             ["image"] = new[] { ".jpg", ".jpeg", ".png", ".bmp", ".webp", ".gif" },
             ["video"] = new[] { ".mpg", ".mp4", ".rmvb", ".ts", ".mov", ".mxf", ".wmv", ".flv", ".mpeg", ".mkv" },
-            ["audio"] = new[] { ".mp3", ".wav", ".wma", ".armr" },
+            ["audio"] = new[] { ".mp3", ".wav", ".wma", ".amr" },
             ["file"] = new string[0] // empty array means all files are allowed
         };
 
@@ -739,7 +739,7 @@ namespace MulWeChat.Presentation.Views.Controls
             {
                 return "video";
             }
-            if (new[] { ".mp3", ".wav", ".wma", ".armr" }.Contains(extension))
+            if (new[] { ".mp3", ".wav", ".wma", ".amr" }.Contains(extension))
             {
                 return "audio";
             }
@@ -750,7 +750,8 @@ namespace MulWeChat.Presentation.Views.Controls
 
         /// <summary>
         /// Builds a two-entry filter, the kind's patterns first and all files second. For audio the
-        /// pattern list is "*.mp3;*.wav;*.wma;*.armr".
+        /// pattern list is "*.mp3;*.wav;*.wma;*.amr". The file kind, which has no list, gets all
+        /// files only.
         /// </summary>
         private string GetFileFilter()
         {
@@ -767,7 +768,7 @@ namespace MulWeChat.Presentation.Views.Controls
                 "image" => $"图片文件|{filterString}|所有文件|*.*",
                 "video" => $"视频文件|{filterString}|所有文件|*.*",
                 "audio" => $"音频文件|{filterString}|所有文件|*.*",
-                "file" => $"文档文件|{filterString}|所有文件|*.*",
+                "file" => "所有文件|*.*",
                 _ => "所有文件|*.*"
             };
         }
@@ -796,8 +797,8 @@ namespace MulWeChat.Presentation.Views.Controls
 
         /// <summary>
         /// Returns false when there is no category or its Items is null, and in edit mode for paths
-        /// the original item already held. Otherwise only contents tagged with the dialog kind are
-        /// compared, and paths match case-insensitively, so C:\A.png and c:\a.PNG count as the same
+        /// the original item already held. Otherwise every non-text content is compared (a 文件
+        /// item's content Type follows the extension), and paths match case-insensitively, so C:\A.png and c:\a.PNG count as the same
         /// file.
         /// </summary>
         private bool IsFileExistsInCategory(FileInfo file)
@@ -812,7 +813,7 @@ namespace MulWeChat.Presentation.Views.Controls
             // 检查当前选中分类中是否已存在相同路径的文件
             return SelectedCategory.Items.Any(item =>
                 item.Contents?.Any(content => 
-                    content.Type == _fileType && 
+                    content.Type != "text" && 
                     string.Equals(content.Content, file.FullName, StringComparison.OrdinalIgnoreCase)) == true);
         }
 
@@ -870,7 +871,7 @@ namespace MulWeChat.Presentation.Views.Controls
             {
                 ".jpg" or ".png" or ".gif" or ".bmp" or ".jpeg" or ".webp" => "image",
                 ".mpg" or ".mp4" or ".wmv" or ".mov" or ".mxf" or ".flv" or ".mkv" or ".avi" or ".rmvb" or ".mpeg" or ".ts" => "video",
-                ".mp3" or ".wma" or ".wav" or ".armr" => "audio",
+                ".mp3" or ".wma" or ".wav" or ".amr" => "audio",
                 _ => "file"
             };
         }

@@ -82,6 +82,11 @@ namespace MulWeChat.Presentation.Views.Controls
         /// </summary>
         private DateTime _lastClickTime = DateTime.MinValue;
         private DateTime _lastDoubleClickTime = DateTime.MinValue;
+        /// <summary>
+        /// 未结束的操作反馈数，以及第一次反馈前的背景
+        /// </summary>
+        private int _pendingFeedbackCount;
+        private System.Windows.Media.Brush _backgroundBeforeFeedback;
 
         /// <summary>
         /// 构造函数
@@ -95,6 +100,15 @@ namespace MulWeChat.Presentation.Views.Controls
 
             // 添加卸载事件处理
             Unloaded += ScriptItemControl_Unloaded;
+            // 重新加载时恢复卸载时取消的订阅（先取消，避免重复订阅）
+            Loaded += (s, e) =>
+            {
+                if (_scriptItem != null)
+                {
+                    _scriptItem.PropertyChanged -= OnScriptItemPropertyChanged;
+                    _scriptItem.PropertyChanged += OnScriptItemPropertyChanged;
+                }
+            };
             
             // 初始化定时器
             _showPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
@@ -135,8 +149,8 @@ namespace MulWeChat.Presentation.Views.Controls
         private void ScriptItemControl_Unloaded(object sender, RoutedEventArgs e)
         {
             // Detaches the handler so the item no longer posts updates into a control that has
-            // left the tree. _scriptItem itself is kept, so clicks and previews still use the same
-            // item.
+            // left the tree; Loaded attaches it again. _scriptItem itself is kept, so clicks and
+            // previews still use the same item.
             if (_scriptItem != null)
             {
                 _scriptItem.PropertyChanged -= OnScriptItemPropertyChanged;
@@ -633,17 +647,19 @@ namespace MulWeChat.Presentation.Views.Controls
         /// </summary>
         private void ShowFeedback(string message)
         {
-            // Captures the current background so the timer can restore it. This must run on the UI
-            // thread, and the shown callers satisfy that, because their awaits resume on the
-            // dispatcher context.
-            var originalBrush = this.Background;
+            // Captures the current background so the timer can restore it; a call made while an
+            // earlier feedback is still showing keeps the background captured by that one. This
+            // must run on the UI thread, and the shown callers satisfy that, because their awaits
+            // resume on the dispatcher context.
+            if (_pendingFeedbackCount++ == 0)
+                _backgroundBeforeFeedback = this.Background;
 
             // 显示临时反馈（短暂改变背景颜色）
             this.Background = new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromArgb(50, 76, 175, 80));
 
-            // Each call creates its own timer, which fires only once: its tick restores the
-            // captured brush and then stops the timer.
+            // Each call creates its own timer, which fires only once: the last pending tick
+            // restores the captured brush, and each tick stops its timer.
             var timer = new System.Windows.Threading.DispatcherTimer()
             {
                 Interval = TimeSpan.FromMilliseconds(300)
@@ -651,7 +667,8 @@ namespace MulWeChat.Presentation.Views.Controls
 
             timer.Tick += (s, e) =>
             {
-                this.Background = originalBrush;
+                if (--_pendingFeedbackCount == 0)
+                    this.Background = _backgroundBeforeFeedback;
                 timer.Stop();
             };
             timer.Start();
@@ -719,7 +736,9 @@ namespace MulWeChat.Presentation.Views.Controls
             
             // Position and widths are captured now, at open time, and the placement callback reads
             // them later. The value 300 matches the preview Border's MaxWidth.
-            var controlPosition = this.PointToScreen(new System.Windows.Point(0, 0));
+            // PointToScreen gives device pixels; the transform turns them into WPF units, as the
+            // screen width is.
+            var controlPosition = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(this.PointToScreen(new System.Windows.Point(0, 0)));
             var screenWidth = SystemParameters.PrimaryScreenWidth;
             var controlWidth = this.ActualWidth;
             var previewWidth = 300; // 预览框最大宽度

@@ -168,6 +168,16 @@ namespace MulWeChat.Presentation.Views.Controls
                     SetupCustomCopyHandling();
                 }
             };
+            // 对话框卸载时关闭表情弹窗并取消订阅，弹窗不再持有对话框
+            this.Unloaded += (s, e) =>
+            {
+                if (_emojiPopup != null)
+                {
+                    _emojiPopup.EmojiSelected -= OnEmojiSelected;
+                    _emojiPopup.Close();
+                    _emojiPopup = null;
+                }
+            };
         }
 
         /// <summary>
@@ -828,7 +838,7 @@ namespace MulWeChat.Presentation.Views.Controls
             var openFileDialog = new OpenFileDialog
             {
                 Title = "选择文件",
-                Filter = "所有支持的文件|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp;*.mpg;*.mp4;*.rmvb;*.ts;*.mov;*.mxf;*.wmv;*.flv;*.mpeg;*.mkv;*.avi;*.mp3;*.wav;*.wma;*.armr;*.doc;*.docx;*.pdf;*.txt;*.zip;*.rar|图片文件|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp|视频文件|*.mpg;*.mp4;*.rmvb;*.ts;*.mov;*.mxf;*.wmv;*.flv;*.mpeg;*.mkv;*.avi|音频文件|*.mp3;*.wav;*.wma;*.armr|文档文件|*.doc;*.docx;*.pdf;*.txt|压缩文件|*.zip;*.rar|所有文件|*.*",
+                Filter = "所有支持的文件|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp;*.mpg;*.mp4;*.rmvb;*.ts;*.mov;*.mxf;*.wmv;*.flv;*.mpeg;*.mkv;*.avi;*.mp3;*.wav;*.wma;*.amr;*.doc;*.docx;*.pdf;*.txt;*.zip;*.rar|图片文件|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp|视频文件|*.mpg;*.mp4;*.rmvb;*.ts;*.mov;*.mxf;*.wmv;*.flv;*.mpeg;*.mkv;*.avi|音频文件|*.mp3;*.wav;*.wma;*.amr|文档文件|*.doc;*.docx;*.pdf;*.txt|压缩文件|*.zip;*.rar|所有文件|*.*",
                 Multiselect = true
             };
 
@@ -1024,9 +1034,15 @@ namespace MulWeChat.Presentation.Views.Controls
             {
                 try
                 {
+                    // OnLoad reads the file fully during EndInit, so the file is not kept open.
+                    var thumbnail = new BitmapImage();
+                    thumbnail.BeginInit();
+                    thumbnail.UriSource = new Uri(filePath);
+                    thumbnail.CacheOption = BitmapCacheOption.OnLoad;
+                    thumbnail.EndInit();
                     var image = new System.Windows.Controls.Image
                     {
-                        Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(filePath)),
+                        Source = thumbnail,
                         Stretch = System.Windows.Media.Stretch.UniformToFill
                     };
                     grid.Children.Add(image);
@@ -1150,7 +1166,7 @@ namespace MulWeChat.Presentation.Views.Controls
             {
                 ".jpg" or ".png" or ".gif" or ".bmp" or ".jpeg" or ".webp" => "image",
                 ".mpg" or ".mp4" or ".wmv" or ".mov" or ".mxf" or ".flv" or ".mkv" or ".avi" or ".rmvb" or ".mpeg" or ".ts" => "video",
-                ".mp3" or ".wma" or ".wav" or ".armr" => "audio",
+                ".mp3" or ".wma" or ".wav" or ".amr" => "audio",
                 _ => "file"
             };
         }

@@ -45,6 +45,11 @@ namespace MulWeChat.Presentation.Views.Dialogs
         /// succeeds or fails; CloseButton_Click uses it to decide whether to ask before closing.
         /// </summary>
         private bool _isImporting;
+        /// <summary>
+        /// Set when the user confirms closing during an import; the import stops before it copies
+        /// media or saves the library.
+        /// </summary>
+        private bool _importCancelled;
 
         /// <summary>
         /// The tracker is created and subscribed here, so every UpdateProgress call made later in
@@ -62,7 +67,8 @@ namespace MulWeChat.Presentation.Views.Dialogs
         /// </summary>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            // Any answer other than Yes keeps the dialog open and leaves the import running.
+            // Any answer other than Yes keeps the dialog open and leaves the import running; Yes
+            // cancels the import.
             if (_isImporting)
             {
                 var result = MessageBox.Show("导入正在进行中，确定要取消吗？", "确认", 
@@ -70,6 +76,7 @@ namespace MulWeChat.Presentation.Views.Dialogs
                 
                 if (result != MessageBoxResult.Yes)
                     return;
+                _importCancelled = true;
             }
             
             CloseDialog();
@@ -216,6 +223,7 @@ namespace MulWeChat.Presentation.Views.Dialogs
             // Set before the progress panel appears, so a close request during any stage asks for
             // confirmation.
             _isImporting = true;
+            _importCancelled = false;
             ShowProgressPanel();
 
             try
@@ -231,6 +239,8 @@ namespace MulWeChat.Presentation.Views.Dialogs
                     // Extraction runs on a worker thread; the UI thread resumes here when it
                     // finishes.
                     await ExtractArchiveAsync(filePath, tempDir);
+                    if (_importCancelled)
+                        return;
 
                     _progressTracker.UpdateProgress(ImportStage.Processing, 50, "正在处理数据...");
                     var scriptsJsonPath = Path.Combine(tempDir, "scripts.json");
@@ -244,6 +254,8 @@ namespace MulWeChat.Presentation.Views.Dialogs
                     // path in the library folder.
                     await ProcessImportedScriptsAsync(scriptData.ScriptTypes, filesDir);
 
+                    if (_importCancelled)
+                        return;
                     _progressTracker.UpdateProgress(ImportStage.Saving, 90, "正在保存数据...");
                     // Receives the rewritten objects, so the saved library never refers to
                     // tempDir.
@@ -576,8 +588,8 @@ namespace MulWeChat.Presentation.Views.Dialogs
         }
 
         /// <summary>
-        /// A missing file, a JSON null or any read or parse error all give the default five empty
-        /// types. Saving afterwards replaces the file with the defaults plus the imported data.
+        /// A missing file or a JSON null gives the default five empty types. A read or parse error
+        /// is rethrown, so the import fails instead of saving over the existing library.
         /// </summary>
         private ScriptData LoadExistingScriptData()
         {
@@ -597,7 +609,7 @@ namespace MulWeChat.Presentation.Views.Dialogs
             }
             catch (Exception)
             {
-                return CreateDefaultScriptData();
+                throw;
             }
         }
 

@@ -66,7 +66,8 @@ public class UninstallRetentionIpcService : IUninstallRetentionIpcService, IDisp
             
             if (_serverTask != null)
             {
-                await _serverTask;
+                // 不回到调用线程继续，UI 线程在 Dispose 中阻塞等待时也不会死锁
+                await _serverTask.ConfigureAwait(false);
             }
             
             _cancellationTokenSource?.Dispose();
