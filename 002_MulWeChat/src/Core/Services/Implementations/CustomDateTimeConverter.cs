@@ -16,8 +16,8 @@ namespace MulWeChat.Core.Services.Implementations
     public class CustomDateTimeConverter : JsonConverter<DateTime?>
     {
         /// <summary>
-        /// The trailing Z in the last two patterns is matched as a literal character, and such
-        /// values are read as UTC and returned in local time.
+        /// The trailing Z in the last two patterns is matched as a literal character, so such
+        /// values come back with Kind Unspecified rather than UTC.
         /// </summary>
         private readonly string[] _formats = new[]
         {
@@ -44,8 +44,7 @@ namespace MulWeChat.Core.Services.Implementations
                 {
                     // A value with three fractional digits and no Z fails the first two patterns
                     // and matches the third.
-                    var style = format.EndsWith("Z") ? System.Globalization.DateTimeStyles.AssumeUniversal : System.Globalization.DateTimeStyles.None;
-                    if (DateTime.TryParseExact(dateString, format, System.Globalization.CultureInfo.InvariantCulture, style, out var result))
+                    if (DateTime.TryParseExact(dateString, format, null, System.Globalization.DateTimeStyles.None, out var result))
                         return result;
                 }
 
@@ -54,8 +53,9 @@ namespace MulWeChat.Core.Services.Implementations
                     return standardResult;
             }
 
-            // Also reached for tokens that are not strings; for those the token type is named.
-            throw new JsonException($"Unable to convert \"{(reader.TokenType == JsonTokenType.String ? reader.GetString() : reader.TokenType.ToString())}\" to DateTime.");
+            // Also reached for tokens that are not strings; for those, reader.GetString itself
+            // throws InvalidOperationException before the JsonException is built.
+            throw new JsonException($"Unable to convert \"{reader.GetString()}\" to DateTime.");
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace MulWeChat.Core.Services.Implementations
         public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options)
         {
             if (value.HasValue)
-                writer.WriteStringValue(value.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+                writer.WriteStringValue(value.Value.ToString("yyyy-MM-dd HH:mm:ss"));
             else
                 writer.WriteNullValue();
         }
