@@ -947,84 +947,10 @@ namespace MulWeChat.ViewModels
                     }
                 });
 
-                // 检查是否已有缓存的订单
-                var cachedOrders = _paymentService.GetCachedOrders();
                 // The key combines method and plan, for example "alipay_yearly"; a hit reuses that
-                // order's CodeUrl instead of creating a second order for the same plan.
-                var cacheKey = $"{paymentType}_{planType}";
-                
-                if (cachedOrders.TryGetValue(cacheKey, out var existingOrder))
-                {
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        if (paymentType == "wechat")
-                        {
-                            OrderStatus = "订单已创建";
-                            QRCodeStatus = "正在生成二维码...";
-                        }
-                        else
-                        {
-                            AlipayOrderStatus = "订单已创建";
-                            AlipayQRCodeStatus = "正在生成二维码...";
-                        }
-                    });
-                    
-                    // Returns right after display, so a cache hit never contacts the
-                    // order-creation service.
-                    await GenerateQRCodeAsync(existingOrder.CodeUrl, paymentType);
-                    return;
-                }
-
-                // 创建新订单
-                PaymentOrderResult result;
-                if (paymentType == "wechat")
-                {
-                    result = await _paymentService.CreateWeChatOrderAsync(planType);
-                }
-                else
-                {
-                    result = await _paymentService.CreateAlipayOrderAsync(planType);
-                }
-                
-                if (result.Success && result.Data != null)
-                {
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        if (paymentType == "wechat")
-                        {
-                            OrderStatus = "订单已创建";
-                            QRCodeStatus = "正在生成二维码...";
-                        }
-                        else
-                        {
-                            AlipayOrderStatus = "订单已创建";
-                            AlipayQRCodeStatus = "正在生成二维码...";
-                        }
-                    });
-                    
-                    // The new order's CodeUrl feeds the QR step; GenerateQRCodeAsync reports its
-                    // own failures in the status text.
-                    await GenerateQRCodeAsync(result.Data.CodeUrl, paymentType);
-                }
-                else
-                {
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        // result.Error is shown to the user exactly as returned.
-                        if (paymentType == "wechat")
-                        {
-                            IsLoadingQRCode = false;
-                            QRCodeStatus = $"创建订单失败: {result.Error}";
-                            OrderStatus = "创建失败";
-                        }
-                        else
-                        {
-                            IsLoadingAlipayQRCode = false;
-                            AlipayQRCodeStatus = $"创建订单失败: {result.Error}";
-                            AlipayOrderStatus = "创建失败";
-                        }
-                    });
-                }
+                // order's CodeUrl instead of creating a second order for the same plan. Cache
+                // lookup, creation and display are the same as for one side of the package switch.
+                await CreateSinglePaymentOrderAsync(planType, paymentType, $"{paymentType}_{planType}", _paymentService.GetCachedOrders());
             }
             catch (Exception ex)
             {
