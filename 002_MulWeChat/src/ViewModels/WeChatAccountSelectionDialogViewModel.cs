@@ -31,7 +31,7 @@ namespace MulWeChat.ViewModels
         private readonly IWeChatDetectionService _weChatDetectionService;
         /// <summary>
         /// Set once in the constructor before any loading runs. GetSavedAccountConfigList and
-        /// LoadAccountsAsync both branch on it.
+        /// LoadAccounts both branch on it.
         /// </summary>
         private readonly WeChatVersion _currentWeChatVersion;
 
@@ -57,7 +57,7 @@ namespace MulWeChat.ViewModels
             // 检测当前微信版本
             _currentWeChatVersion = _weChatDetectionService.DetectWeChatVersion();
 
-            // The collection must exist before LoadAccountsAsync runs, because that method calls
+            // The collection must exist before LoadAccounts runs, because that method calls
             // Clear and Add on it and would otherwise throw, ending the load in its catch block.
             WeChatAccounts = new ObservableCollection<WeChatAccountItemViewModel>();
             
@@ -66,7 +66,7 @@ namespace MulWeChat.ViewModels
             PerformBasicChecks();
             
             // 直接使用已加载的账号信息
-            LoadAccountsAsync();
+            LoadAccounts();
         }
         
         /// <summary>
@@ -138,7 +138,7 @@ namespace MulWeChat.ViewModels
         /// <summary>
         /// 加载账号信息- 只显示有登录记录的账号
         /// </summary>
-        private void LoadAccountsAsync()
+        private void LoadAccounts()
         {
             // All three sources are read before Clear runs. If one of those reads throws, the list
             // is left untouched; if something throws later, the list keeps only the items added

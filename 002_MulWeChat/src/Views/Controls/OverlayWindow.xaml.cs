@@ -143,8 +143,7 @@ public partial class OverlayWindow : Window
             var dialogTask = DialogHost.Show(content, dialogHostIdentifier);
             await Task.Delay(10);
             await FadeInAsync();
-            object result = await dialogTask;
-            return result;
+            return await dialogTask;
         }
         finally
         {

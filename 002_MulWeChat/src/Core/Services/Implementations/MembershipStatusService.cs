@@ -102,8 +102,7 @@ namespace MulWeChat.Core.Services.Implementations
             // same true or false result.
             try
             {
-                var result = await RefreshMembershipStatusAsync();
-                return result;
+                return await RefreshMembershipStatusAsync();
             }
             catch (Exception)
             {

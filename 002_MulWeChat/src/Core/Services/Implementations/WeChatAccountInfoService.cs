@@ -1095,7 +1095,7 @@ namespace MulWeChat.Core.Services.Implementations
                             blackPixels++;
                     }
                 }
-                double blackRatio = (double)blackPixels / (double)totalPixels;
+                double blackRatio = (double)blackPixels / totalPixels;
                 return blackRatio > 0.9;
             }
             catch (System.Exception)

@@ -21,7 +21,7 @@ namespace MulWeChat.Core.Services.Implementations
     {
         private readonly string _processName;
         private Timer? _timer;
-        private int[] _known = Array.Empty<int>();
+        private int[] _knownProcessIds = Array.Empty<int>();
 
         protected WeChatProcessPollingMonitor(string processName)
         {
@@ -49,9 +49,9 @@ namespace MulWeChat.Core.Services.Implementations
                 var processes = Process.GetProcessesByName(_processName);
                 var current = processes.Select(p => p.Id).ToArray();
                 foreach (var p in processes) p.Dispose();
-                foreach (var pid in current.Except(_known)) OnProcessStarted(pid);
-                foreach (var pid in _known.Except(current)) OnProcessExited(pid);
-                _known = current;
+                foreach (var pid in current.Except(_knownProcessIds)) OnProcessStarted(pid);
+                foreach (var pid in _knownProcessIds.Except(current)) OnProcessExited(pid);
+                _knownProcessIds = current;
             }
             catch (Exception ex)
             {

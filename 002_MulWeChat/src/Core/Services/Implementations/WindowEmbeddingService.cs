@@ -426,8 +426,8 @@ namespace MulWeChat.Core.Services.Implementations
             SetWindowLong(windowHandle, GWL_STYLE, (IntPtr)((long)style & ~(long)WS_THICKFRAME));
 
             IntPtr exStyle = GetWindowLong(windowHandle, GWL_EXSTYLE);
-            exStyle = (IntPtr)((long)exStyle & ~(uint)WS_EX_STATICEDGE);
-            exStyle = (IntPtr)((long)exStyle & ~(uint)WS_EX_WINDOWEDGE);
+            exStyle = (IntPtr)((long)exStyle & ~WS_EX_STATICEDGE);
+            exStyle = (IntPtr)((long)exStyle & ~WS_EX_WINDOWEDGE);
             SetWindowLong(windowHandle, GWL_EXSTYLE, exStyle);
         }
 
@@ -441,7 +441,7 @@ namespace MulWeChat.Core.Services.Implementations
             {
                 IntPtr style = GetWindowLong(windowHandle, GWL_STYLE);
                 style = (IntPtr)((long)style & ~(long)WS_CHILD);
-                style = (IntPtr)((long)style | (long)WS_CAPTION);
+                style = (IntPtr)((long)style | WS_CAPTION);
                 SetWindowLong(windowHandle, GWL_STYLE, style);
             }
             catch (Exception)
