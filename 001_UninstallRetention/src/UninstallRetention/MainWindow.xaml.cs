@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     private System.Windows.Threading.DispatcherTimer _countdownTimer;
     private readonly ConfigurationService _configService;
     private readonly PricingService _pricingService;
-    private DateTime endTime;
+    private DateTime _endTime;
 
     public MainWindow()
     {
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void InitializeCountdown()
     {
-        endTime = _configService.GetCountdownEndTime();
+        _endTime = _configService.GetCountdownEndTime();
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void CountdownTimer_Tick(object? sender, EventArgs e)
     {
-        TimeSpan timeLeft = endTime - DateTime.Now;
+        TimeSpan timeLeft = _endTime - DateTime.Now;
 
         if (timeLeft.TotalSeconds <= 0)
         {
@@ -129,10 +129,10 @@ public partial class MainWindow : Window
         {
             var ipcService = new UninstallRetentionIpcService();
 
-            // 2. 检查主程序是否正在运行
+            // 检查主程序是否正在运行
             if (ipcService.IsMainApplicationRunning())
             {
-                // 3. 通过IPC通信发送续命请求
+                // 通过IPC通信发送续命请求
                 bool requestSent = await ipcService.SendRetentionRequestAsync();
                 if (requestSent)
                 {
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                // 2. 主程序未运行 - 启动主程序并直接显示VIP优惠面板
+                // 主程序未运行 - 启动主程序并直接显示VIP优惠面板
                 var mainAppPath = ResolveMulWeChatExePath();
                 if (string.IsNullOrEmpty(mainAppPath) || !File.Exists(mainAppPath))
                 {
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
             var local = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MulWeChat.exe");
             if (File.Exists(local)) return local;
 
-            // 引擎注册表
+            // 安装目录注册表
             var installPath = ReadRegistryString(Microsoft.Win32.RegistryHive.LocalMachine, @"Software\MulWeChat", "InstallPath");
             if (!string.IsNullOrWhiteSpace(installPath))
             {

@@ -217,11 +217,11 @@ public class MainViewModel : INotifyPropertyChanged
             int seconds = timeLeft.Seconds;
             if (totalMinutes >= 60)
             {
-                int hoursInt = totalMinutes / 60;
-                int minutesInt = totalMinutes % 60;
+                int hours = totalMinutes / 60;
+                int minutes = totalMinutes % 60;
                 DaysText = "00";
-                HoursText = hoursInt.ToString("D2");
-                MinutesText = minutesInt.ToString("D2");
+                HoursText = hours.ToString("D2");
+                MinutesText = minutes.ToString("D2");
                 SecondsText = seconds.ToString("D2");
             }
             else
