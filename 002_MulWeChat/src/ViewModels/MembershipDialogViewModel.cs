@@ -954,22 +954,7 @@ namespace MulWeChat.ViewModels
             }
             catch (Exception ex)
             {
-                // 在UI线程更新状态
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    if (paymentType == "wechat")
-                    {
-                        IsLoadingQRCode = false;
-                        QRCodeStatus = $"创建订单异常: {ex.Message}";
-                        OrderStatus = "异常";
-                    }
-                    else
-                    {
-                        IsLoadingAlipayQRCode = false;
-                        AlipayQRCodeStatus = $"创建订单异常: {ex.Message}";
-                        AlipayOrderStatus = "异常";
-                    }
-                });
+                await ShowOrderExceptionAsync(paymentType, ex);
             }
         }
 
@@ -1127,24 +1112,31 @@ namespace MulWeChat.ViewModels
                 // 异常处理
                 stopwatch.Stop();
                 
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    // Same split as the failure branch, with the exception message shown to the
-                    // user.
-                    if (paymentType == "wechat")
-                    {
-                        IsLoadingQRCode = false;
-                        QRCodeStatus = $"创建订单异常: {ex.Message}";
-                        OrderStatus = "异常";
-                    }
-                    else
-                    {
-                        IsLoadingAlipayQRCode = false;
-                        AlipayQRCodeStatus = $"创建订单异常: {ex.Message}";
-                        AlipayOrderStatus = "异常";
-                    }
-                });
+                // Same split as the failure branch, with the exception message shown to the user.
+                await ShowOrderExceptionAsync(paymentType, ex);
             }
+        }
+
+        /// <summary>
+        /// 在UI线程显示创建订单异常（微信或支付宝一侧）
+        /// </summary>
+        private async Task ShowOrderExceptionAsync(string paymentType, Exception ex)
+        {
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                if (paymentType == "wechat")
+                {
+                    IsLoadingQRCode = false;
+                    QRCodeStatus = $"创建订单异常: {ex.Message}";
+                    OrderStatus = "异常";
+                }
+                else
+                {
+                    IsLoadingAlipayQRCode = false;
+                    AlipayQRCodeStatus = $"创建订单异常: {ex.Message}";
+                    AlipayOrderStatus = "异常";
+                }
+            });
         }
 
         /// <summary>
